@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows.Input;
+using System.Globalization;
+using System.Windows;
+
+namespace DalriVio.Views.Utils
+{
+    /// <summary>
+    /// Parses text such as "Ctrl+A,B": modifiers and first key come from the part before the first
+    /// comma, and each later comma-separated part adds one more key.
+    /// </summary>
+    public class MultiKeyGestureConverter : TypeConverter
+    {
+        private readonly KeyConverter keyConverter = new KeyConverter();
+        private readonly ModifierKeysConverter modifierKeysConverter = new ModifierKeysConverter();
+
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            string[] keys = (value as string).Split(',');
+            // The first part must contain '+', since strs[1] is read as the first key.
+            string[] strs = keys[0].Split('+');
+            ModifierKeys modifiers = (ModifierKeys)modifierKeysConverter.ConvertFrom(strs[0]);
+
+            List<Key> k = new List<Key> {(Key)keyConverter.ConvertFrom(strs[1])};
+            for (int i = 1; i < keys.Length; i++)
+            {
+                k.Add((Key)keyConverter.ConvertFrom(keys[i]));
+            }
+
+            return new MultiKeyGesture(k, modifiers);
+        }
+    }
+}
