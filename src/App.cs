@@ -42,6 +42,7 @@ public class App : ExternalApplication
             TaskDialog.Show("Ribbon tab already exists",
                 "A ribbon tab already exits by the name GP Rebar. Please try to remove any previous installments of DormeNix Point Rebar Tools");
             Result = Result.Failed;
+            return;
         }
 
         //  Create GP-Rebar tab.
@@ -108,8 +109,8 @@ public class App : ExternalApplication
         //--------- Settings
         //  Add License push button at right of Settings panel.  Set properties.
         var licenseBtn = Application.CreateRibbonPanel(AppShortName, "Settings")
-            .AddPushButton<LicenseDetailsCommand>("License")
-            .SetLargeImage("/DalriVio;component/Resources/Icons/Lock (Yellow)-32x32-Light.png");
+            .AddPushButton<LicenseDetailsCommand>("License");
+        licenseBtn.SetLargeImage("/DalriVio;component/Resources/Icons/Lock (Yellow)-32x32-Light.png");
         licenseBtn.ToolTip = "Displays license information and settings.";
         licenseBtn.SetContextualHelp(new ContextualHelp(ContextualHelpType.Url,
             "https://rebar-tools.example/help"));

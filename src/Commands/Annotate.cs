@@ -45,9 +45,9 @@ namespace DalriVio.Commands
 
 			ICollection<ElementId> selectedElementIds = UiDocument.Selection.GetElementIds();
 			// A single selected annotation seeds the dialog with its settings.
-			if (selectedElementIds.Count == 1 && Document.GetElement(selectedElementIds.Single()) is MultiReferenceAnnotation multiReferenceAnnotation)
+			if (selectedElementIds.Count == 1 && Document.GetElement(selectedElementIds.Single()) is MultiReferenceAnnotation selectedAnnotation)
 			{
-				vm.UseSelection(multiReferenceAnnotation);
+				vm.UseSelection(selectedAnnotation);
 			}
 
 			if (vm.MRAType == null)
@@ -119,7 +119,7 @@ namespace DalriVio.Commands
 			Parameters par = new Parameters
 			{
 				MRAType = vm.MRATypes[vm.MRAType] as MultiReferenceAnnotationType,
-				BarPresMode = vm.BarPresMode
+				BarPresMode = (RebarPresentationMode)vm.BarPresMode
 			};
 
 			List<ElementId> annotationIds = new List<ElementId>();

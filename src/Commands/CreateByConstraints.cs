@@ -13,6 +13,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Element = Autodesk.Revit.DB.Element;
+using ConstraintTarget = DalriVio.Core.ConstrainedRebar.ConstraintTarget;
 
 namespace DalriVio.Commands
 {
@@ -101,7 +102,7 @@ namespace DalriVio.Commands
 
             // Loop ignores the start and finish attachers; for open shapes a composer value of 0
             // attaches to the target, and any other value uses the fixed length.
-            var composer = viewModel.StartComposer switch
+            var composer = (ConstrainedShapeComposerType)viewModel.StartComposer switch
             {
                 ConstrainedShapeComposerType.Loop => (ConstrainedShapeComposer)new ConstrainedShapeComposerLoop(),
                 _ => new ConstrainedShapeComposerOpen(
@@ -199,7 +200,7 @@ namespace DalriVio.Commands
                     {
                         t.Start();
 
-                        rebar.get_Parameter(BuiltInParameter.REBAR_NUMBER_PARTITIONS).Set(viewModel.Partition);
+                        rebar.get_Parameter(BuiltInParameter.NUMBER_PARTITION_PARAM).Set(viewModel.Partition);
                         if (composer.AllowsContinousSelection)
                         {
                             UiDocument.ActiveView.SetElementOverrides(rebar.Id, new OverrideGraphicSettings().SetHalftone(false));
@@ -218,6 +219,18 @@ namespace DalriVio.Commands
             {
                 SelectAndSaveCountForAnalytics([rebar.Id]);
             }
+        }
+
+        /// <summary>
+        /// The choices of an earlier run, read back by the older dialog's ChoicesViewModel.
+        /// </summary>
+        internal class Parameters
+        {
+            internal Core.ConstraintTarget[] LinkShapeTargets;
+            internal Core.ConstraintTarget[] LinkDistrTargets;
+            internal Core.ConstraintTarget[] LaceEndTargets;
+            internal RebarData Link;
+            internal RebarData Lace;
         }
     }
 }

@@ -19,7 +19,7 @@ internal class SelectRebarWithSinglePerpendicularLineVisible : RvtCommandBase
 	public override string LongDescription => string.Join(Environment.NewLine + Environment.NewLine,
 		"Finds rebar which have only a single perpendicular segment visible in the active view. " +
 		"Works only in plan or section view.",
-		ElementFilterUtils.GetDescriptionForSelectElements());
+		ElementFilterUtils.GetDescriptionForSelectElements(false, true));
 
 	public override void Command()
 	{
@@ -53,8 +53,8 @@ internal class SelectRebarWithSinglePerpendicularLineVisible : RvtCommandBase
 
 		var collector = ElementFilterUtils.SelectElements(UiDocument,
 			BuiltInCategory.OST_Rebar,
-			excludeRebarInSystemStandalone: false,
-			excludeRebarInSystemHosted: true);
+			manualSelection: false,
+			defaultSelectAll: true);
 
 		if (collector.GetElementCount() == 0)
 		{

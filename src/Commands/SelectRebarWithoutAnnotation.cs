@@ -20,7 +20,7 @@ namespace DalriVio.Commands
             "Tag or MRA";
 
         public override string LongDescription =>
-            ElementFilterUtils.GetDescriptionForSelectElements();
+            ElementFilterUtils.GetDescriptionForSelectElements(false, true);
 
         public override string ToolTip =>
             "Selects all rebar which have no associated tags or multi rebar annotations in the active view.";
@@ -28,7 +28,7 @@ namespace DalriVio.Commands
         public override void Command()
         {
             var collectorRebar = ElementFilterUtils.SelectElements(UiDocument, BuiltInCategory.OST_Rebar,
-                excludeRebarInSystemStandalone: false, excludeRebarInSystemHosted: true);
+                manualSelection: false, defaultSelectAll: true);
 
             // Nothing to select means the command cancels instead of showing an empty selection.
             if (collectorRebar.GetElementCount() == 0)
@@ -40,9 +40,9 @@ namespace DalriVio.Commands
             // The rebar-in-system flags are passed for the shared selection helper's signature and
             // apply to the annotation categories as given.
             var collectorTag = ElementFilterUtils.SelectElements(UiDocument, BuiltInCategory.OST_RebarTags,
-                excludeRebarInSystemStandalone: false, excludeRebarInSystemHosted: true);
+                manualSelection: false, defaultSelectAll: true);
             var collectorMra = ElementFilterUtils.SelectElements(UiDocument, BuiltInCategory.OST_MultiReferenceAnnotations,
-                excludeRebarInSystemStandalone: false, excludeRebarInSystemHosted: true);
+                manualSelection: false, defaultSelectAll: true);
 
             // Each tag may reference several elements, so ids are flattened; duplicates are
             // harmless because they are only used as a filter set.

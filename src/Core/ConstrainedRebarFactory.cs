@@ -441,7 +441,7 @@ namespace DalriVio.Core
             // Null hook types give ends without hooks.
             Rebar = Rebar.CreateFromCurves(
                 RebarData.Bar.Type.Document,
-                RebarData.Style.Type,
+                (RebarStyle)RebarData.Style.Type,
                 RebarData.Bar.Type,
                 RebarData.Ends.Start?.Hook?.Type,
                 RebarData.Ends.End?.Hook?.Type,

@@ -127,7 +127,7 @@ namespace DalriVio.Core
         {
             // The stable representation is tokenized to get the instance unique id, which points
             // to the element itself and not only to a symbol-level geometry.
-            TokenizedRep tokenizedRep = InstanceGeomTools.TokenizeRep(reference.ConvertToStableRepresentation(doc));
+            TokenizedReference tokenizedRep = TokenizedReference.Create(reference.ConvertToStableRepresentation(doc));
             Element? element = doc.GetElement(tokenizedRep.InstanceUniqueId);
 
             if (element == null)

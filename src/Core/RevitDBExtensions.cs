@@ -15,6 +15,10 @@ internal static class RevitDBExtensions {
         return id.Value;
     }
 
+    public static bool AreEqual(this ElementId id, ElementId other) {
+        return id.Value == other.Value;
+    }
+
     public static ElementId ToElementId(this long value) {
         return new ElementId(value);
     }

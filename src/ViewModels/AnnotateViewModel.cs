@@ -47,7 +47,7 @@ namespace DalriVio.ViewModels
             // Middle maps to Span1 and any other mode to All.
             if (intersections.Count() == 1)
             {
-                BarPresMode = intersections.First().Key == RebarPresentationMode.Middle ? BarPresMode.Span1 : BarPresMode.All;
+                BarPresMode = intersections.First().Key == RebarPresentationMode.Middle ? BarPresMode.Middle : BarPresMode.All;
             }
         }
 

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using DalriVio.RevitUI;
+using ConstrainedRebar = DalriVio.Core.ConstrainedRebar;
 
 namespace DalriVio.ViewModels
 {

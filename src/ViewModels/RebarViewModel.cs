@@ -48,8 +48,8 @@ namespace DalriVio.ViewModels
 
                 // Standard style takes the standard hook, any other style the stirrup hook; both
                 // ends follow the same style.
-                var start = Style.Type == RebarStyle.Standard ? Ends.Start.StandardHook.Data : Ends.Start.StirrupHook.Data;
-                var end = Style.Type == RebarStyle.Standard ? Ends.End.StandardHook.Data : Ends.End.StirrupHook.Data;
+                var start = Style.Type == RebarViewStyle.Standard ? Ends.Start.StandardHook.Data : Ends.Start.StirrupHook.Data;
+                var end = Style.Type == RebarViewStyle.Standard ? Ends.End.StandardHook.Data : Ends.End.StirrupHook.Data;
 
                 // A loop on either end makes both ends a loop pair; each end keeps only its hook
                 // and any extra segment length is ignored.

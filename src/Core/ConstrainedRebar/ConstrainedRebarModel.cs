@@ -354,8 +354,8 @@ namespace DalriVio.Core.ConstrainedRebar
 
 				if (constraint == null) return;
 
-				if (targetToRebar.Type == TargetRebarConstraintType.InClosestPlaneAtEnd
-					|| targetToRebar.Type == TargetRebarConstraintType.InClosestPlaneAtStart)
+				if (targetToRebar.Type == TargetRebarConstraintType.HookBend
+					|| targetToRebar.Type == TargetRebarConstraintType.BarBend)
 				{
 					manager.SetPreferredConstraint(constraint);
 				}

@@ -141,9 +141,9 @@ namespace DalriVio.Core.ConstrainedRebar
         {
             switch (targetRebarConstraintType)
             {
-                case TargetRebarConstraintType.Start:
+                case TargetRebarConstraintType.StartOfBar:
                     return GetCurrentConstraintOnHandle(rebar, RebarHandleType.StartOfBar);
-                case TargetRebarConstraintType.End:
+                case TargetRebarConstraintType.EndOfBar:
                     return GetCurrentConstraintOnHandle(rebar, RebarHandleType.EndOfBar);
                 case TargetRebarConstraintType.RebarPlane:
                     return GetCurrentConstraintOnHandle(rebar, RebarHandleType.RebarPlane);

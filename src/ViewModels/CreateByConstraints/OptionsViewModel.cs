@@ -35,7 +35,7 @@ namespace DalriVio.ViewModels.CreateByConstraints
             var layoutRules = Enum.GetValues(typeof(RebarLayoutViewRule)).Cast<RebarLayoutViewRule>();
             // Maps each layout rule to its display text. A duplicate enum value would make
             // ToDictionary throw.
-            LayoutRules = layoutRules.Zip(layoutRules.Select(x => x.ConvertEnumToString()), (k, v) => new { k, v })
+            LayoutRules = layoutRules.Zip(layoutRules.Select(x => UIUtils.ConvertEnumToString(x)), (k, v) => new { k, v })
                 .ToDictionary(x => x.k, x => x.v);
 
             // "No hook" goes in before Init appends the document's hook types, so it always stays
@@ -44,7 +44,7 @@ namespace DalriVio.ViewModels.CreateByConstraints
             RebarStirrupHookTypes.Add(new RebarHookViewModel { Name = "No hook" });
 
             var endOpts = Enum.GetValues(typeof(RebarEndViewOption)).Cast<RebarEndViewOption>();
-            LinkEndOptions = endOpts.Zip(endOpts.Select(x => x.ConvertEnumToString()), (k, v) => new { k, v })
+            LinkEndOptions = endOpts.Zip(endOpts.Select(x => UIUtils.ConvertEnumToString(x)), (k, v) => new { k, v })
                 .ToDictionary(x => x.k, x => x.v);
             // The lace end options are a copy of the link end options without Loop. Copying first
             // means the removal leaves LinkEndOptions unchanged.
