@@ -1,5 +1,8 @@
 using DalriVio.Commands;
 
+// TaskDialog answers and the ribbon are process-wide in the stand-ins, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DalriVio.Tests;
 
 /// <summary>
@@ -21,6 +24,15 @@ internal class Model
     internal ViewPlan Plan { get; }
     internal UIApplication UiApplication { get; }
     internal UIDocument UiDocument => UiApplication.ActiveUIDocument;
+
+    internal FamilyInstance AddBeam() =>
+        Document.Add(new FamilyInstance { Category = Category.Of(BuiltInCategory.OST_StructuralFraming), Name = "Beam" });
+
+    internal Rebar AddRebar(params Curve[] curves) => Document.Add(new Rebar { Curves = [.. curves], Normal = XYZ.BasisX });
+
+    internal void Select(params Element[] elements) => UiDocument.Selection.SetElementIds(elements.Select(x => x.Id).ToList());
+
+    internal ICollection<ElementId> Selected => UiDocument.Selection.GetElementIds();
 
     /// <summary>A set of bars along X, laid out along Y.</summary>
     internal Rebar AddRebar(int positions = 1, double y = 0) => Document.Add(new Rebar
