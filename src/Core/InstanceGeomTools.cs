@@ -45,15 +45,15 @@ public static class InstanceGeomTools {
         return element.GetGeometryObjectFromReference(reference) as Face;
     }
 
+    internal static IEnumerable<Face> GetInstanceFacesFromReferences(Element element, IEnumerable<Reference> references, Options options) {
+        return references.Select(x => GetInstanceFaceFromReference(element, x));
+    }
+
     /// <summary>
     /// Searches for the Face representation by reference on the GeometryElement.
     /// </summary>
     /// <param name="geometryElement">GeometryElement object associated with Element.</param>
     /// <param name="symbolRef">The face geometry associated with a symbol, or the instance geometry object itself.</param>
-    internal static IEnumerable<Face> GetInstanceFacesFromReferences(Element element, IEnumerable<Reference> references, Options options) {
-        return references.Select(x => GetInstanceFaceFromReference(element, x));
-    }
-
     private static Face GetFace(GeometryElement geometryElement, Reference symbolRef) {
         // Searches nested GeometryInstances depth first and returns the first face whose reference
         // equals symbolRef, or null.

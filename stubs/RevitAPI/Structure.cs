@@ -62,10 +62,33 @@ public abstract class RebarSetElement : Element
 
     public bool DoesBarExistAtPosition(int barPosition) => barPosition >= 0 && barPosition < NumberOfBarPositions && !ExcludedPositions.Contains(barPosition);
 
-    protected IList<Curve> CurvesAt(int barPosition)
+    /// <summary>The centreline of a bar; with bends, each corner between two lines is rounded by an arc.</summary>
+    protected IList<Curve> CurvesAt(int barPosition, bool bends = false)
     {
         var translation = Transform.CreateTranslation(Normal.Normalize() * (Spacing * barPosition));
-        return Curves.Select(c => c.CreateTransformed(translation)).ToList();
+        var curves = Curves.Select(c => c.CreateTransformed(translation)).ToList();
+        var radius = this is Rebar rebar ? rebar.GetBendData().BendRadius + rebar.GetBendData().BarModelDiameter / 2 : 0;
+        if (!bends || radius <= 0) return curves;
+        var result = new List<Curve> { curves[0] };
+        for (var i = 1; i < curves.Count; i++)
+        {
+            if (result[^1] is not Line incoming || curves[i] is not Line outgoing || incoming.Direction.IsAlmostEqualTo(outgoing.Direction))
+            {
+                result.Add(curves[i]);
+                continue;
+            }
+            var u = incoming.Direction;
+            var v = outgoing.Direction;
+            var angle = u.AngleTo(v);
+            var cut = radius * Math.Tan(angle / 2);
+            var corner = incoming.GetEndPoint(1);
+            var arcStart = corner - u * cut;
+            var centre = arcStart + (v - u * u.DotProduct(v)).Normalize() * radius;
+            result[^1] = Line.CreateBound(incoming.GetEndPoint(0), arcStart);
+            result.Add(Arc.Create(centre, radius, 0, angle, (arcStart - centre).Normalize(), u));
+            result.Add(Line.CreateBound(corner + v * cut, outgoing.GetEndPoint(1)));
+        }
+        return result;
     }
 
     public bool CanApplyPresentationMode(View view) => view is not View3D && Math.Abs(Normal.DotProduct(view.ViewDirection)) < 1e-9;
@@ -103,7 +126,7 @@ public abstract class RebarSetElement : Element
     /// <summary>The box around every bar of the set.</summary>
     public override BoundingBoxXYZ get_BoundingBox(View view)
     {
-        var points = Enumerable.Range(0, NumberOfBarPositions).SelectMany(CurvesAt).SelectMany(c => c.Tessellate()).ToList();
+        var points = Enumerable.Range(0, NumberOfBarPositions).SelectMany(i => CurvesAt(i)).SelectMany(c => c.Tessellate()).ToList();
         if (points.Count == 0) return base.get_BoundingBox(view);
         return new BoundingBoxXYZ
         {
@@ -148,10 +171,10 @@ public class Rebar : RebarSetElement
     }
 
     public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
-        MultiplanarOption multiplanarOption, int barPositionIndex) => CurvesAt(barPositionIndex);
+        MultiplanarOption multiplanarOption, int barPositionIndex) => CurvesAt(barPositionIndex, !suppressBendRadius);
 
     public IList<Curve> GetTransformedCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
-        MultiplanarOption multiplanarOption, int barPositionIndex) => CurvesAt(barPositionIndex);
+        MultiplanarOption multiplanarOption, int barPositionIndex) => CurvesAt(barPositionIndex, !suppressBendRadius);
 
     public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook,
         RebarHookType endHook, Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient,
@@ -249,7 +272,7 @@ public class NumberingSchema : Element
     public List<string> Sequences { get; } = [];
     public static NumberingSchema GetNumberingSchema(Document document, string schemaType) =>
         document.Elements.OfType<NumberingSchema>().FirstOrDefault(s => s.SchemaType == schemaType)
-        ?? document.Add(new NumberingSchema { SchemaType = schemaType });
+        ?? new NumberingSchema { SchemaType = schemaType, Document = document };
     /// <summary>The partitions used by the rebar of the document, with those recorded on the schema.</summary>
     public IList<string> GetNumberingSequences() =>
         Sequences.Concat(Document.Elements.OfType<Rebar>().Select(r => r.get_Parameter(BuiltInParameter.NUMBER_PARTITION_PARAM).AsString()))
