@@ -44,7 +44,7 @@ namespace DalriVio.ViewModels
                 .GroupBy(x => x.GetPresentationMode(mra.Document.ActiveView));
 
             // The mode is adopted only when all referenced bars share one presentation mode.
-            // Middle maps to Span1 and any other mode to All.
+            // Middle maps to Middle and any other mode to All.
             if (intersections.Count() == 1)
             {
                 BarPresMode = intersections.First().Key == RebarPresentationMode.Middle ? BarPresMode.Middle : BarPresMode.All;

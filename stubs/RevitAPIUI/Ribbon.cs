@@ -25,9 +25,12 @@ public abstract class RibbonItemData(string name)
 
 public abstract class ButtonData(string name, string text) : RibbonItemData(name)
 {
+    private ImageSource largeImage, image;
     public string Text { get; set; } = text;
-    public ImageSource LargeImage { get; set; }
-    public ImageSource Image { get; set; }
+    public ImageSource LargeImage { get => largeImage; set { largeImage = value; HasImages = true; } }
+    public ImageSource Image { get => image; set { image = value; HasImages = true; } }
+    /// <summary>Images are WPF; a button without them is made without touching WPF.</summary>
+    internal bool HasImages { get; private set; }
 }
 
 public class PushButtonData(string name, string text, string assemblyName, string className) : ButtonData(name, text)
@@ -95,12 +98,25 @@ public class RibbonPanel
     public bool Enabled { get; set; } = true;
     private string Prefix => "CustomCtrl_%" + Control.Source.Id;
 
-    internal static PushButton CreateButton(PushButtonData data, string prefix) => new()
+    internal static PushButton CreateButton(PushButtonData data, string prefix)
     {
-        Name = data.Name, ItemText = data.Text, ToolTip = data.ToolTip, LongDescription = data.LongDescription, LargeImage = data.LargeImage,
-        Image = data.Image, AssemblyName = data.AssemblyName, ClassName = data.ClassName,
-        Control = new AW.RibbonButton { Id = prefix + "%" + data.Name, Name = data.Name, Text = data.Text }
-    };
+        var button = new PushButton
+        {
+            Name = data.Name, ItemText = data.Text, ToolTip = data.ToolTip, LongDescription = data.LongDescription,
+            AssemblyName = data.AssemblyName, ClassName = data.ClassName,
+            Control = new AW.RibbonButton { Id = prefix + "%" + data.Name, Name = data.Name, Text = data.Text }
+        };
+        if (data.Help is not null) button.SetContextualHelp(data.Help);
+        if (data.HasImages) CopyImages(button, data);
+        return button;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void CopyImages(PushButton button, ButtonData data)
+    {
+        button.LargeImage = data.LargeImage;
+        button.Image = data.Image;
+    }
 
     public RibbonItem AddItem(RibbonItemData itemData)
     {
@@ -111,7 +127,6 @@ public class RibbonPanel
             PulldownButtonData pulldown => new PulldownButton { Name = pulldown.Name, ItemText = pulldown.Text, Prefix = Prefix },
             _ => throw new Autodesk.Revit.Exceptions.ArgumentException("Unsupported item data.")
         };
-        if (itemData.Help is not null) item.SetContextualHelp(itemData.Help);
         item.Control ??= new AW.RibbonButton { Id = Prefix + "%" + itemData.Name, Name = itemData.Name };
         items.Add(item);
         Control.Source.Items.Add(item.Control);
@@ -126,7 +141,6 @@ public class RibbonPanel
         foreach (var data in new[] { item1, item2 })
         {
             var item = CreateButton((PushButtonData)data, Prefix);
-            if (data.Help is not null) item.SetContextualHelp(data.Help);
             row.Items.Add(item.Control);
             stacked.Add(item);
         }
@@ -146,7 +160,7 @@ public class UIControlledApplication
 
     public void CreateRibbonTab(string tabName)
     {
-        if (panels.ContainsKey(tabName) || AW.ComponentManager.Ribbon.Tabs.Any(t => t.Id == tabName))
+        if (AW.ComponentManager.Ribbon.Tabs.Any(t => t.Id == tabName))
             throw new Autodesk.Revit.Exceptions.ArgumentException("A tab with the name already exists.");
         panels[tabName] = [];
         AW.ComponentManager.Ribbon.Tabs.Add(new AW.RibbonTab { Id = tabName, Title = tabName });
