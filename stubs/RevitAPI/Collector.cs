@@ -12,11 +12,6 @@ public class ElementCategoryFilter(BuiltInCategory category) : ElementFilter
     public override bool PassesFilter(Element element) => element.Category?.BuiltInCategory == category;
 }
 
-public class ElementClassFilter(Type type) : ElementFilter
-{
-    public override bool PassesFilter(Element element) => type.IsInstanceOfType(element);
-}
-
 public class VisibleInViewFilter(Document document, ElementId viewId) : ElementFilter
 {
     public override bool PassesFilter(Element element) => (document.GetElement(viewId) as View)?.Shows(element) == true;
@@ -62,10 +57,7 @@ public class FilteredElementCollector : IEnumerable<Element>
     }
 
     public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
-    public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
     public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
-    public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
-    public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
     public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
     public FilteredElementCollector Excluding(ICollection<ElementId> ids)
     {
@@ -76,7 +68,6 @@ public class FilteredElementCollector : IEnumerable<Element>
     public IList<Element> ToElements() => elements.ToList();
     public ICollection<ElementId> ToElementIds() => elements.Select(e => e.Id).ToList();
     public int GetElementCount() => elements.Count();
-    public Element FirstElement() => elements.FirstOrDefault();
     public IEnumerator<Element> GetEnumerator() => elements.ToList().GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -8,7 +8,6 @@ public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
 {
     public ElementId(long value) { Value = value; }
     public ElementId(BuiltInCategory category) { Value = (long)category; }
-    public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
     public long Value { get; }
     public static ElementId InvalidElementId { get; } = new(-1);
     public bool Equals(ElementId other) => other is not null && other.Value == Value;
@@ -32,26 +31,17 @@ public class Category
     public static Category GetCategory(Document document, BuiltInCategory category) => Of(category);
 }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
-
 public class Parameter
 {
     private object value;
     internal Parameter(object value) { this.value = value; }
-    public bool HasValue => value is not null;
-    public StorageType StorageType => value switch
-    {
-        int => StorageType.Integer, double => StorageType.Double, string => StorageType.String, ElementId => StorageType.ElementId, _ => StorageType.None
-    };
     public string AsString() => value as string;
     public string AsValueString() => value switch { double d => d.ToString(CultureInfo.InvariantCulture), null => null, _ => value.ToString() };
     public int AsInteger() => value is int i ? i : 0;
     public double AsDouble() => value is double d ? d : 0;
-    public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
     public bool Set(string v) { value = v; return true; }
     public bool Set(int v) { value = v; return true; }
     public bool Set(double v) { value = v; return true; }
-    public bool Set(ElementId v) { value = v; return true; }
 }
 
 public class Element
@@ -75,7 +65,6 @@ public class Element
     public ElementId GetTypeId() => TypeId;
     public Parameter get_Parameter(BuiltInParameter parameter) =>
         parameters.TryGetValue(parameter, out var p) ? p : parameters[parameter] = new Parameter(null);
-    public Parameter LookupParameter(string name) => null;
     public void SetParameter(BuiltInParameter parameter, object value) => parameters[parameter] = new Parameter(value);
     public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox is null ? null : new BoundingBoxXYZ { Min = BoundingBox.Min, Max = BoundingBox.Max };
     public virtual GeometryElement get_Geometry(Options options) => new(Geometry);
@@ -143,10 +132,8 @@ public class Document
 
     public Document(string pathName = "") { PathName = pathName; }
     public string PathName { get; }
-    public string Title => Path.GetFileNameWithoutExtension(PathName);
     public Autodesk.Revit.ApplicationServices.Application Application { get; } = new();
     public View ActiveView { get; set; }
-    public bool IsFamilyDocument => false;
     public Units GetUnits() => new();
     public IEnumerable<Element> Elements => elements.Values;
 

@@ -9,7 +9,6 @@ public class XYZ
     public double X { get; }
     public double Y { get; }
     public double Z { get; }
-    public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
     public static XYZ Zero { get; } = new(0, 0, 0);
     public static XYZ BasisX { get; } = new(1, 0, 0);
     public static XYZ BasisY { get; } = new(0, 1, 0);
@@ -20,8 +19,6 @@ public class XYZ
     public static XYZ operator *(XYZ a, double d) => a.Multiply(d);
     public static XYZ operator *(double d, XYZ a) => a.Multiply(d);
     public static XYZ operator /(XYZ a, double d) => a.Divide(d);
-    public XYZ Add(XYZ o) => this + o;
-    public XYZ Subtract(XYZ o) => this - o;
     public XYZ Multiply(double d) => new(X * d, Y * d, Z * d);
     public XYZ Divide(double d) => new(X / d, Y / d, Z / d);
     public XYZ Negate() => new(-X, -Y, -Z);
@@ -31,7 +28,6 @@ public class XYZ
     public double DistanceTo(XYZ o) => (this - o).GetLength();
     public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
     public bool IsZeroLength() => GetLength() < 1e-9;
-    public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
     public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
     public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
     public double AngleTo(XYZ o)
@@ -57,7 +53,6 @@ public class UV
     public UV(double u, double v) { U = u; V = v; }
     public double U { get; }
     public double V { get; }
-    public static UV Zero { get; } = new(0, 0);
 }
 
 public class Transform
@@ -75,7 +70,6 @@ public class Transform
     public static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
     public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
     public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
-    public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
     /// <summary>The inverse of an orthonormal transform.</summary>
     public Transform Inverse
     {
@@ -89,10 +83,6 @@ public class Transform
             return inverse;
         }
     }
-    public Transform Multiply(Transform right) => new()
-    {
-        Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ)
-    };
 }
 
 public class BoundingBoxXYZ
@@ -141,7 +131,6 @@ public class Plane : Surface
         return new Plane(n, origin, x);
     }
     public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) => new(basisX.CrossProduct(basisY), origin, basisX);
-    public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c) => CreateByOriginAndBasis(a, b - a, (b - a).CrossProduct(c - a).CrossProduct(b - a));
     public override void Project(XYZ point, out UV uv, out double distance)
     {
         var d = point - Origin;
@@ -213,8 +202,6 @@ public class Arc : Curve
     }
     public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
         new(center, radius, startAngle, endAngle, xAxis, yAxis);
-    public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) =>
-        new(plane.Origin, radius, startAngle, endAngle, plane.XVec, plane.YVec);
     public XYZ Center { get; }
     public double Radius { get; }
     public XYZ XDirection { get; }
@@ -234,14 +221,12 @@ public class CurveLoop : IEnumerable<Curve>
 {
     private readonly List<Curve> curves = [];
     public void Append(Curve curve) => curves.Add(curve);
-    public int NumberOfCurves() => curves.Count;
     public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     public void Transform(Transform transform)
     {
         for (var i = 0; i < curves.Count; i++) curves[i] = curves[i].CreateTransformed(transform);
     }
-    public bool HasPlane() => GetPlane() is not null;
     /// <summary>The plane through the loop's points, found from its first non-collinear points.</summary>
     public Plane GetPlane()
     {
@@ -261,14 +246,4 @@ public class CurveLoop : IEnumerable<Curve>
         foreach (var c in loop) copy.Append(c);
         return copy;
     }
-}
-
-public class CurveArray : IEnumerable<Curve>
-{
-    private readonly List<Curve> curves = [];
-    public void Append(Curve curve) => curves.Add(curve);
-    public int Size => curves.Count;
-    public Curve get_Item(int index) => curves[index];
-    public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

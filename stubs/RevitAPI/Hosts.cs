@@ -1,6 +1,6 @@
 // Stand-in for Revit's RevitAPI.dll: walls, family instances (beams) and their joins, written for DalriVio from
-// its calls. Host side: LocationCurve.JoinedAtEnd, Wall.JoinAllowedAtEnd, FamilyInstance.JoinAllowedAtEnd,
-// JoinGeometryUtils.Join.
+// its calls. Host side: LocationCurve.JoinedAtEnd, Wall.JoinAllowedAtEnd, FamilyInstance.JoinAllowedAtEnd and
+// JoinGeometryUtils.JoinGeometry.
 namespace Autodesk.Revit.DB
 {
     public class ElementArray : List<Element>

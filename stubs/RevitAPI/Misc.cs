@@ -25,6 +25,5 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public double VertexTolerance => 0.0005233832795;
         public double AngleTolerance => 0.0001745329252;
-        public double ShortCurveTolerance => 0.00256026455729167;
     }
 }

@@ -8,7 +8,6 @@ public class Edge : GeometryObject
     internal Edge(Curve curve) { this.curve = curve; }
     public Curve AsCurve() => curve;
     public double ApproximateLength => curve.Length;
-    public Curve AsCurveFollowingFace(Face face) => curve;
 }
 
 public class EdgeArray : List<Edge>
@@ -160,10 +159,6 @@ public class Solid : GeometryObject
     {
         get { var edges = new EdgeArray(); edges.AddRange(Faces.SelectMany(f => f.EdgeLoops.SelectMany(l => l))); return edges; }
     }
-    public double Volume => Math.Abs(Area(profiles[0])) * distance * Math.Abs(direction.DotProduct(plane.Normal));
-
-    private static double Area(List<UV> p) =>
-        0.5 * p.Select((a, i) => a.U * p[(i + 1) % p.Count].V - p[(i + 1) % p.Count].U * a.V).Sum();
 
     private UV ToUV(XYZ p)
     {
@@ -262,6 +257,5 @@ public class GeometryInstance : GeometryObject
     private readonly GeometryElement symbolGeometry;
     public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { this.symbolGeometry = symbolGeometry; Transform = transform; }
     public Transform Transform { get; }
-    public GeometryElement GetSymbolGeometry() => symbolGeometry;
     public GeometryElement GetInstanceGeometry() => symbolGeometry;
 }

@@ -1,7 +1,7 @@
 // Stand-in for Revit's RevitAPI.dll (Autodesk.Revit.DB.Structure), written for DalriVio from its calls.
 // A rebar set keeps the centreline of its first bar and lays the other bars along its normal; presentation,
 // hidden bars and obscurity are kept per view. Host-side members: Rebar.Curves, Rebar.Normal, Rebar.Spacing,
-// RebarInSystem(...), RebarHostData.ExposedFaces, NumberingSchema.Sequences, RebarBendingDetail.HostId.
+// HostId and ExcludedPositions of a set, RebarHostData.CoverTypes, NumberingSchema.Sequences, RebarBendingDetail.HostId.
 namespace Autodesk.Revit.DB.Structure;
 
 public enum RebarPresentationMode { All, FirstLast, Middle, Select }
@@ -15,7 +15,6 @@ public enum TargetRebarConstraintType { RebarPlane, StartOfBar, EndOfBar, Edge, 
 public class RebarBarType : ElementType
 {
     public double BarModelDiameter { get; set; } = 0.0524934383;
-    public double BarNominalDiameter => BarModelDiameter;
     public double StandardBendDiameter { get; set; } = 0.2099737533;
     public double StandardHookBendDiameter { get; set; } = 0.2099737533;
     public double StirrupTieBendDiameter { get; set; } = 0.1312335958;

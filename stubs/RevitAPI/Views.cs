@@ -17,8 +17,6 @@ public class View : Element
     public List<CurveLoop> CropShape { get; set; } = [];
     /// <summary>Host side: the model elements hidden in this view.</summary>
     public HashSet<ElementId> HiddenElementIds { get; } = [];
-    public int Scale { get; set; } = 50;
-    public bool IsTemplate => false;
 
     public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories.Contains(categoryId);
     public void SetCategoryHidden(ElementId categoryId, bool hide)

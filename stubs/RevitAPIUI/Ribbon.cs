@@ -51,8 +51,6 @@ public class RibbonItem
     public string ItemText { get; set; }
     public string ToolTip { get; set; }
     public string LongDescription { get; set; }
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
     public void SetContextualHelp(ContextualHelp contextualHelp) => help = contextualHelp;
     public ContextualHelp GetContextualHelp() => help;
 }
@@ -93,9 +91,7 @@ public class RibbonPanel
     internal RibbonPanel(AW.RibbonPanel control, string name) { Control = control; Name = name; }
     internal AW.RibbonPanel Control { get; }
     public string Name { get; }
-    public string Title { get; set; }
     public bool Visible { get => Control.IsVisible; set => Control.IsVisible = value; }
-    public bool Enabled { get; set; } = true;
     private string Prefix => "CustomCtrl_%" + Control.Source.Id;
 
     internal static PushButton CreateButton(PushButtonData data, string prefix)
