@@ -43,9 +43,9 @@ public abstract class RvtCommandBase : ExternalCommand
 
         Command();
 
-        var messages = Analytics.GetCommandMessages(GetType().Name, Result.ToString(), selectionCount.ToString(),
-            ErrorMessage, UiApplication.Application.VersionNumber, new Dictionary<string, string>());
-        _ = Task.Run(() => Analytics.Client.SendAsync(messages));
+        // Not awaited, so the command does not wait for the analytics.
+        _ = Task.Run(() => Analytics.Client.SendAsync(Analytics.GetCommandMessages(GetType().Name, Result.ToString(),
+            selectionCount.ToString(), ErrorMessage, UiApplication.Application.VersionNumber, new Dictionary<string, string>())));
     }
 
     protected void SelectAndSaveCountForAnalytics(ICollection<ElementId> ids)

@@ -1,12 +1,12 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DalriVio.Core;
-using DalriVio.RevitUtils;
+using DalriVio.RevitUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static DalriVio.RevitUtils.UIUtils;
+using static DalriVio.RevitUI.UIUtils;
 
 namespace DalriVio.ViewModels
 {

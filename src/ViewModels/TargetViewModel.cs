@@ -52,7 +52,7 @@ namespace DalriVio.ViewModels
                 // double space.
                 TargetName = string.Join(" ", new List<string>
                 {
-                    RevitUtils.UIUtils.ConvertEnumToString(dataTargetRebar.Type),
+                    RevitUI.UIUtils.ConvertEnumToString(dataTargetRebar.Type),
                     SegmentNumber == -1 ? null : SegmentNumber.ToString(),
                     "of Rebar.Id",
                     dataTargetRebar.RebarId.ToString()

@@ -1,4 +1,4 @@
-using DalriVio.RevitUtils;
+using DalriVio.RevitUI;
 using DalriVio.Core;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,5 @@
 using Autodesk.Revit.DB;
-using DalriVio.RevitUtils;
+using DalriVio.RevitUI;
 using DalriVio.ViewModels.Objects;
 using System.Runtime.CompilerServices;
 

@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using DalriVio.Core;
-using DalriVio.RevitUtils;
+using DalriVio.RevitUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
