@@ -15,7 +15,7 @@ public enum BuiltInCategory
     OST_RebarTags = -2009010,
     OST_MultiReferenceAnnotations = -2000510,
     OST_PlanRegion = -2000191,
-    OST_Viewports = -2000510 - 1,
+    OST_Viewports = -2000511,
     OST_Views = -2000279,
     OST_Levels = -2000240,
     OST_Dimensions = -2000260,
