@@ -68,9 +68,12 @@ public class Element
     public void SetParameter(BuiltInParameter parameter, object value) => parameters[parameter] = new Parameter(value);
     public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox is null ? null : new BoundingBoxXYZ { Min = BoundingBox.Min, Max = BoundingBox.Max };
     public virtual GeometryElement get_Geometry(Options options) => new(Geometry);
-    public virtual GeometryObject GetGeometryObjectFromReference(Reference reference) =>
-        get_Geometry(new Options { ComputeReferences = true }).FirstOrDefault(x => x.Id == reference.GeometryIndex)
-        ?? get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Id == reference.GeometryIndex);
+    public virtual GeometryObject GetGeometryObjectFromReference(Reference reference)
+    {
+        var geometry = get_Geometry(new Options { ComputeReferences = true });
+        return geometry.FirstOrDefault(x => x.Id == reference.GeometryIndex)
+               ?? geometry.OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Id == reference.GeometryIndex);
+    }
     public ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
         Document.Elements.Where(e => (e is FamilyInstance f && f.HostId == Id || e is Autodesk.Revit.DB.Structure.WallFoundation w && w.WallId == Id)
                                      && (filter?.PassesFilter(e) ?? true)).Select(e => e.Id).ToList();

@@ -155,8 +155,10 @@ public abstract class Curve : GeometryObject
         const double h = 1e-6;
         var p = Evaluate(parameter, normalized);
         var step = normalized ? h : h * Length;
-        var tangent = (Evaluate(parameter + (normalized ? h : step), normalized) - Evaluate(parameter - (normalized ? h : step), normalized)) / (2 * (normalized ? h : step));
-        var second = (Evaluate(parameter + (normalized ? h : step), normalized) - p * 2 + Evaluate(parameter - (normalized ? h : step), normalized)) / Math.Pow(normalized ? h : step, 2);
+        var after = Evaluate(parameter + step, normalized);
+        var before = Evaluate(parameter - step, normalized);
+        var tangent = (after - before) / (2 * step);
+        var second = (after - p * 2 + before) / (step * step);
         return new Transform(Transform.Identity) { Origin = p, BasisX = tangent, BasisY = second, BasisZ = tangent.CrossProduct(second) };
     }
     /// <summary>The nearest point of the curve, found on its tessellation.</summary>

@@ -138,14 +138,14 @@ public class Solid : GeometryObject
             var top = curves.Select(c => c.CreateTransformed(Transform.CreateTranslation(this.direction * distance))).ToList();
             Faces.Add(new PlanarFace(curves[0].GetEndPoint(0), curves[0].GetEndPoint(1) - curves[0].GetEndPoint(0), this.direction.Negate(), curves));
             Faces.Add(new PlanarFace(top[0].GetEndPoint(0), top[0].GetEndPoint(1) - top[0].GetEndPoint(0), this.direction, top));
+            var up = this.direction * distance;
+            var centre = curves.Select(x => x.GetEndPoint(0)).Aggregate(XYZ.Zero, (s, p) => s + p) / curves.Count;
             foreach (var c in curves.OfType<Line>())
             {
                 var a = c.GetEndPoint(0);
                 var b = c.GetEndPoint(1);
-                var up = this.direction * distance;
                 var normal = c.Direction.CrossProduct(this.direction);
                 // Outward: away from the profile's centre.
-                var centre = curves.Select(x => x.GetEndPoint(0)).Aggregate(XYZ.Zero, (s, p) => s + p) / curves.Count;
                 if (normal.DotProduct(a - centre) < 0) normal = normal.Negate();
                 Faces.Add(new PlanarFace(a, c.Direction, normal,
                     [Line.CreateBound(a, b), Line.CreateBound(b, b + up), Line.CreateBound(b + up, a + up), Line.CreateBound(a + up, a)]));

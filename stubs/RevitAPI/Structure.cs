@@ -66,7 +66,8 @@ public abstract class RebarSetElement : Element
     {
         var translation = Transform.CreateTranslation(Normal.Normalize() * (Spacing * barPosition));
         var curves = Curves.Select(c => c.CreateTransformed(translation)).ToList();
-        var radius = this is Rebar rebar ? rebar.GetBendData().BendRadius + rebar.GetBendData().BarModelDiameter / 2 : 0;
+        var bendData = (this as Rebar)?.GetBendData();
+        var radius = bendData is null ? 0 : bendData.BendRadius + bendData.BarModelDiameter / 2;
         if (!bends || radius <= 0) return curves;
         var result = new List<Curve> { curves[0] };
         for (var i = 1; i < curves.Count; i++)
