@@ -37,7 +37,7 @@ public class View : Element
 
     internal bool Shows(Element element) =>
         element.OwnerViewId == Id ||
-        (!element.ViewSpecific && element is not View && element.Category is not null &&
+        (!element.ViewSpecific && element is not View and not ElementType && element.Category is not null &&
          !HiddenElementIds.Contains(element.Id) && !hiddenCategories.Contains(element.Category.Id));
 }
 

@@ -50,10 +50,9 @@ public class SelectCommandsTests
         var tag = new IndependentTag { OwnerViewId = model.Plan.Id };
         tag.TaggedIds.Add(tagged.Id);
         model.Document.Add(tag);
-        var dimension = new Dimension { OwnerViewId = model.Plan.Id };
-        dimension.References.Add(new Reference(annotated));
-        model.Document.Add(dimension);
-        model.Document.Add(new MultiReferenceAnnotation { OwnerViewId = model.Plan.Id, DimensionId = dimension.Id });
+        var options = new MultiReferenceAnnotationOptions(model.Document.Add(new MultiReferenceAnnotationType()));
+        options.SetElementsToDimension([annotated.Id]);
+        MultiReferenceAnnotation.Create(model.Document, model.Plan.Id, options);
 
         model.Run<SelectRebarWithoutAnnotation>();
 
