@@ -124,13 +124,16 @@ internal class SelectRebarWithSinglePerpendicularLineVisible : RvtCommandBase
 				var viewRange = plan.GetViewRange();
 				var topLevel = plan.Document.GetElement(viewRange.GetLevelId(PlanViewPlane.TopClipPlane)) as Level;
 				var topOffset = viewRange.GetOffset(PlanViewPlane.TopClipPlane);
+				// An unlimited top clip plane has no level; the view range then starts at the top of
+				// the rebar.
+				var topElevation = topLevel is null ? (boundingBox ??= GetBoundingBox(collector, view)).Max.Z : topLevel.Elevation + topOffset;
 				var bottomOffset = viewRange.GetOffset(PlanViewPlane.ViewDepthPlane);
 				foreach (var curveLoop in cropShape)
 				{
 					// Shifts every crop loop so it sits at the top clip plane elevation; the
 					// extrusion then starts at the top of the view range and runs down by the view
 					// depth.
-					var offsetZ = curveLoop.GetPlane().Origin.Z - (topLevel!.Elevation + topOffset);
+					var offsetZ = curveLoop.GetPlane().Origin.Z - topElevation;
 					var transform = Transform.CreateTranslation(new XYZ(0, 0, -offsetZ));
 					curveLoop.Transform(transform);
 				}
@@ -147,11 +150,11 @@ internal class SelectRebarWithSinglePerpendicularLineVisible : RvtCommandBase
 				   plan.get_Parameter(BuiltInParameter.VIEW_BACK_CLIPPING).AsInteger() == default)
 				{
 					boundingBox ??= GetBoundingBox(collector, view);
-					// The origin is raised by the top offset so the depth is measured from the top
-					// clip plane.
+					// The origin is raised by the top offset (to the top of the rebar when the top is
+					// unlimited) so the depth is measured from the top clip plane.
 					boundingBox.Transform = new Transform(boundingBox.Transform)
 					                        {
-						                        Origin = boundingBox.Transform.Origin + (topOffset * XYZ.BasisZ),
+						                        Origin = topLevel is null ? boundingBox.Max : boundingBox.Transform.Origin + (topOffset * XYZ.BasisZ),
 					                        };
 					depthVector *= GetViewDepth(boundingBox, depthVector);
 				}
@@ -159,7 +162,7 @@ internal class SelectRebarWithSinglePerpendicularLineVisible : RvtCommandBase
 				{
 					// Example: top level at 10 with offset 4 and bottom level at 10 with offset -1
 					// gives a depth of 5.
-					depthVector *= Math.Abs((topLevel!.Elevation + topOffset) - (bottomLevel!.Elevation + bottomOffset));
+					depthVector *= Math.Abs(topElevation - (bottomLevel!.Elevation + bottomOffset));
 				}
 			}
 			else if (view is ViewSection section)

@@ -35,11 +35,11 @@ public class SelectRebarWithoutBendingDetail : RvtCommandBase
 			return;
 		}
 
-		// group the hosts of the bending details by rebar number, then by partition
+		// group the hosts of the bending details by rebar number within their partition, then by partition
 		var detailPartitions = ElementFilterUtils.SelectElements(UiDocument, RebarBendingDetailCategory, false, true)
 			.Select(x => RebarBendingDetail.GetHost(x))
 			.Select(x => Document.GetElement(x))
-			.GroupBy(x => x.get_Parameter(RebarNumberParameter).AsValueString())
+			.GroupBy(x => (Number: x.get_Parameter(RebarNumberParameter).AsValueString(), Partition: x.get_Parameter(PartitionParameter).AsValueString()))
 			.GroupBy(x => x.First().get_Parameter(PartitionParameter).AsValueString());
 
 		// List of Rebar to remove from selection
@@ -59,7 +59,7 @@ public class SelectRebarWithoutBendingDetail : RvtCommandBase
 				var rebarNumber = rebar.get_Parameter(RebarNumberParameter).AsValueString();
 
 				// if the rebar number is detailed within this partition, exclude it from the selection
-				if (detailPartitions.First(x => x.Key == rebarPartition).Select(x => x.Key).Contains(rebarNumber))
+				if (detailPartitions.First(x => x.Key == rebarPartition).Select(x => x.Key.Number).Contains(rebarNumber))
 				{
 					// Ids are collected first and excluded together afterwards rather than removed
 					// while iterating the filter's elements.

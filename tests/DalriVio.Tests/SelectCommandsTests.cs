@@ -79,6 +79,12 @@ public class SelectCommandsTests
         model.Run<SelectRebarWithoutBendingDetail>();
 
         Assert.Equal([otherNumber.Id, otherPartition.Id], model.Selected);
+
+        // The same number detailed in a second partition is dropped there too.
+        model.Document.Add(new RebarBendingDetail { OwnerViewId = model.Plan.Id, HostId = otherPartition.Id });
+        model.Run<SelectRebarWithoutBendingDetail>();
+
+        Assert.Equal([otherNumber.Id], model.Selected);
     }
 
     /// <summary>A section at y = -1 looking along +Y, so bars along Y show as dots.</summary>
@@ -122,6 +128,18 @@ public class SelectCommandsTests
         model.Run<SelectRebarWithSinglePerpendicularLineVisible>();
 
         Assert.Equal([inRange.Id], model.Selected);
+    }
+
+    [Fact]
+    public void PerpendicularInAPlanWithAnUnlimitedTopStartsAtTheTopOfTheRebar()
+    {
+        // No level at the top clip plane nor at the view depth: the range runs over all the rebar.
+        var dots = model.AddRebar(Line.CreateBound(new XYZ(0, 0, 5), new XYZ(0, 0, 20)));
+        model.AddRebar(Line.CreateBound(new XYZ(3, 3, 8), new XYZ(6, 3, 8)));
+
+        model.Run<SelectRebarWithSinglePerpendicularLineVisible>();
+
+        Assert.Equal([dots.Id], model.Selected);
     }
 
     [Fact]
