@@ -265,7 +265,9 @@ namespace DalriVio.Core
                 // rule applies at both ends.
                 DistrTargets[i] = subset
                     .OrderByDescending(x => Math.Cos(x.Face.FaceNormal.AngleTo(bestEdge.Direction))).FirstOrDefault();
-                DistrTargets[i].IsClearSpacing = true;
+                // With no face at this end, the target stays empty.
+                if (DistrTargets[i] != null)
+                    DistrTargets[i].IsClearSpacing = true;
             }
         }
 
@@ -657,9 +659,9 @@ namespace DalriVio.Core
 
                     constraint.SetDistanceToTargetRebar(offset * (sign ? 1 : -1));
                     constraint.SetToUseClearBarSpacing(targetToRebar.UseClearBarSpacing);
-
-                    manager.SetPreferredConstraintForHandle(handle, constraint);
                 }
+
+                manager.SetPreferredConstraintForHandle(handle, constraint);
             }
         }
 

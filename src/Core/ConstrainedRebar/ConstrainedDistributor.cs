@@ -91,7 +91,7 @@ internal class ConstrainedDistributor
 		var result = new ConstraintTarget[2];
 		var targets = new[] { target0, target1 };
 		var minDist = double.MaxValue;
-		var crossProduct = targets[0].Normal.CrossProduct(targets[1].Normal);
+		var crossProduct = targets[0].Normal.CrossProduct(targets[1].Normal).Normalize();
 		var rebarTargets = targets.OfType<ConstraintTargetRebarEdge>();
 		foreach (var rebarTarget in rebarTargets)
 		{
