@@ -147,8 +147,10 @@ namespace DalriVio.Commands
 							foreach (ElementId annotationElementId in annotationElementIds)
 							{
 								// Existing annotations are deleted before the view checks below,
-								// so a bar that then fails a check ends up with none.
-								Document.Delete(annotationElementId);
+								// so a bar that then fails a check ends up with none. An annotation
+								// of several bars is already gone for the later ones.
+								if (Document.GetElement(annotationElementId) != null)
+									Document.Delete(annotationElementId);
 							}
 							break;
 					}
@@ -193,8 +195,8 @@ namespace DalriVio.Commands
 				}
 
 				BoundingBoxXYZ tagBBox = tag.get_BoundingBox(ActiveView);
-				// Uses the Y extent in model coordinates as the tag height for the offset below.
-				double height = tagBBox.Max.Y - tagBBox.Min.Y;
+				// Uses the extent along the view's up direction as the tag height for the offset below.
+				double height = Math.Abs((tagBBox.Max - tagBBox.Min).DotProduct(ActiveView.UpDirection));
 
 				// Angle in radians from view up to the dimension line, measured about the view
 				// direction; it selects the side the tag is moved to.

@@ -10,13 +10,13 @@ public class XYZComparer : IEqualityComparer<XYZ>
 {
     public bool Equals(XYZ x, XYZ y)
     {
-        // Uses tolerance-based equality, so two points can be equal here while their hash codes
-        // differ, and hash-based collections can then treat them as distinct.
+        // Uses tolerance-based equality.
         return x.IsAlmostEqualTo(y);
     }
 
+    // Every point shares one hash code, so nearly equal points meet in Equals.
     public int GetHashCode(XYZ obj)
     {
-        return obj.GetHashCode();
+        return 0;
     }
 }

@@ -46,12 +46,11 @@ public class AlphaNumericComparer : System.Collections.Generic.IComparer<string>
             string rhsStr = new(rhsSubstr);
 
             int result;
-            // Two digit runs compare by value, so "9" sorts before "10". int.Parse can overflow on
-            // long digit runs.
+            // Two digit runs compare by value, so "9" sorts before "10", whatever their length.
             if (char.IsDigit(lhsSubstr[0]) && char.IsDigit(rhsSubstr[0]))
             {
-                int lhsNumberValue = int.Parse(lhsStr);
-                int rhsNumberValue = int.Parse(rhsStr);
+                var lhsNumberValue = System.Numerics.BigInteger.Parse(lhsStr);
+                var rhsNumberValue = System.Numerics.BigInteger.Parse(rhsStr);
                 result = lhsNumberValue.CompareTo(rhsNumberValue);
             }
             else

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Numerics;
 
 namespace DalriVio.RevitUtils;
 
@@ -52,9 +53,9 @@ public class AlphaNumericComparer : IComparer<string>
 
             if (char.IsDigit(removed[0]) && char.IsDigit(removed2[0]))
             {
-                // Digit runs longer than the int range throw OverflowException.
-                int int32_1 = int.Parse(str3);
-                int int32_2 = int.Parse(str4);
+                // Digit runs of any length compare by value.
+                BigInteger int32_1 = BigInteger.Parse(str3);
+                BigInteger int32_2 = BigInteger.Parse(str4);
                 cmpVal = int32_1.CompareTo(int32_2);
             }
             else

@@ -12,8 +12,7 @@ public static class TransactionManager
     {
         using var subTransaction = new SubTransaction(document);
 
-        // Any exception is swallowed after rollback, so callers cannot tell whether the action
-        // committed.
+        // Any exception is passed on after rollback, so callers know the action was undone.
         subTransaction.Start();
         try
         {
@@ -24,6 +23,7 @@ public static class TransactionManager
         {
             if (!subTransaction.HasEnded())
                 subTransaction.RollBack();
+            throw;
         }
     }
 
@@ -41,6 +41,7 @@ public static class TransactionManager
         {
             if (!transaction.HasEnded())
                 transaction.RollBack();
+            throw;
         }
     }
 
@@ -59,6 +60,7 @@ public static class TransactionManager
         {
             if (!transactionGroup.HasEnded())
                 transactionGroup.RollBack();
+            throw;
         }
     }
 }

@@ -9,15 +9,14 @@ namespace DalriVio.RevitUtils
         // Implement the Equals method to compare elements for equality
         public bool Equals(XYZ x, XYZ y)
         {
-            // Equality is tolerance-based, while the hash is not, so two nearly equal points can
-            // hash differently and fail to match in a hash set.
+            // Equality is tolerance-based.
             return x.IsAlmostEqualTo(y);
         }
 
-        // Implement the GetHashCode method to generate hash codes for elements
+        // Every point shares one hash code, so nearly equal points meet in Equals.
         public int GetHashCode(XYZ obj)
         {
-            return obj.GetHashCode();
+            return 0;
         }
     }
 }

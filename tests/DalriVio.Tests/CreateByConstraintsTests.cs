@@ -116,6 +116,18 @@ public class CreateByConstraintsTests
         Assert.False(comparer.Equals(new ConstraintTargetRebarStart(rebar), bottom));
     }
 
+    [Fact]
+    public void BarTypesSortByTheValueOfTheirNumbersHoweverLong()
+    {
+        model.Document.Add(new RebarBarType { Name = "T20250430115530" });
+        model.Document.Add(new RebarBarType { Name = "T9" });
+        model.Document.Add(new RebarBarType { Name = "T20250430115529" });
+
+        var viewModel = new CreateByConstraintsViewModel(model.Document);
+
+        Assert.Equal(["12", "T9", "T20250430115529", "T20250430115530"], viewModel.BarTypes.Values);
+    }
+
     private CreateByConstraintsViewModel ViewModelWithHooks(out long standardHook, out long stirrupHook)
     {
         standardHook = model.Document.Add(new RebarHookType { Name = "90", Style = RebarStyle.Standard }).Id.Value;
