@@ -211,6 +211,9 @@ namespace DalriVio.ViewModels
 
                     for (int end = 0; end <= 1; end++)
                     {
+                        // An end without a constraint has no target to measure from.
+                        if (constraints[end] is null) continue;
+
                         var start = end == 0 ? upos[0].GetEndPoint(0) : upos.Last().GetEndPoint(1);
                         var vertex = end == 0 ? upos[0].GetEndPoint(1) : upos.Last().GetEndPoint(0);
 

@@ -78,6 +78,29 @@ public class CreateByConstraintsTests
         Assert.True(Face(XYZ.BasisY, null).EqualTo(ConstraintOn(rebar, RebarHandleType.OutOfPlaneExtent).GetTargetHostFaceReference()));
     }
 
+    [Fact]
+    public void ASelectedBarWithAFreeStartReadsTheFixedLengthOfItsEnd()
+    {
+        // An L-bar along the bottom face, its end held 1.8 above that face: a fixed length there.
+        var rebar = Rebar.CreateFromCurves(model.Document, RebarStyle.Standard, model.Document.Elements.OfType<RebarBarType>().Single(),
+            null, null, beam, XYZ.BasisY,
+            [Line.CreateBound(new XYZ(1, 0.5, 0.1), new XYZ(9, 0.5, 0.1)), Line.CreateBound(new XYZ(9, 0.5, 0.1), new XYZ(9, 0.5, 1.9))],
+            RebarHookOrientation.Left, RebarHookOrientation.Left, true, true);
+        var bottom = Face(-XYZ.BasisZ, new XYZ(5, 0.5, 0));
+        var manager = rebar.GetRebarConstraintsManager();
+        foreach (var handle in manager.GetAllHandles().Where(h => h.GetHandleType() == RebarHandleType.EndOfBar ||
+                                                                  (h.GetHandleType() == RebarHandleType.Edge && h.GetEdgeNumber() == 0)))
+            manager.SetPreferredConstraintForHandle(handle, manager.GetConstraintCandidatesForHandle(handle, bottom)
+                .First(c => c.GetConstraintType() == RebarConstraintType.FixedDistanceToHostFace));
+        var viewModel = new CreateByConstraintsViewModel(model.Document);
+
+        viewModel.UseSelection(rebar);
+
+        Assert.Equal((0, 1, true), (viewModel.StartComposer, viewModel.FinishComposer, viewModel.AreEndsDifferent));
+        // The 1.8 leg, measured from the bar's outer corner at the bend.
+        Assert.Equal(1.826, viewModel.FinishFixedLength, 3);
+    }
+
     private ConstrainedShapeTargetSelectionFilter Filter(ConstrainedRebarModel rebarModel) =>
         new(model.Document, null, rebarModel, new ConstrainedShapeComposerOpen(new ConstrainedShapeTargetAttacher(), new ConstrainedShapeTargetAttacher()),
             new ConstrainedDistributor());
