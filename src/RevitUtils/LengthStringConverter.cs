@@ -32,7 +32,8 @@ public class LengthStringConverter
         // Takes display precision and units from the document's Units for this spec.
         formatOptions.SetFormatOptions(Units.GetFormatOptions(typeId));
 
-        // true formats the value for display; the input is in Revit internal units.
+        // true formats the value for editing, so the text reads back through ConvertBack; the
+        // input is in Revit internal units.
         return UnitFormatUtils.Format(Units, typeId, value,
             true, formatOptions);
     }

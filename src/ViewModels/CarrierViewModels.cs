@@ -170,9 +170,9 @@ namespace DalriVio.ViewModels
 
         public RebarEndViewModel(RebarEndData data)
         {
-            // The handler is attached before the properties are set, so each assignment below
-            // already syncs with the partner end and refreshes the handles. MainViewModel.Instance
-            // and its Choices must exist by then.
+            // The handler is attached before the properties are set; until this end is stored in
+            // the choices it has no partner, so the assignments below sync nothing.
+            // MainViewModel.Instance and its Choices must exist by then.
             PropertyChanged += OnPropertyChanged;
             // Both hooks start from the same data.Hook. The style chosen later decides which one
             // is read.
@@ -213,16 +213,19 @@ namespace DalriVio.ViewModels
             var choices = CreateByConstraints.
                 MainViewModel.Instance.Choices;
 
-            // The partner is found by reference among the Link and Lace end pairs. Any end that is
-            // not one of the first three is treated as the Lace start, so the Lace end's partner
-            // is the Lace start.
+            // The partner is found by reference among the Link and Lace end pairs. An end that is
+            // in neither pair, such as one still being built from saved data, has no partner.
             var otherEnd = ReferenceEquals(this, choices.Link.Ends.Start) ?
                                 choices.Link.Ends.End :
                                     ReferenceEquals(this, choices.Link.Ends.End) ?
                                         choices.Link.Ends.Start :
                                             ReferenceEquals(this, choices.Lace.Ends.Start) ?
                                                 choices.Lace.Ends.End :
-                                                choices.Lace.Ends.Start;
+                                                    ReferenceEquals(this, choices.Lace.Ends.End) ?
+                                                        choices.Lace.Ends.Start :
+                                                        null;
+            if (otherEnd == null)
+                return;
 
             // A loop always joins both ends, so a loop is copied across even when IsDifferent is
             // set.
@@ -672,6 +675,10 @@ namespace DalriVio.ViewModels
                                 (IEnumerable<ConstrainedRebarFactory>) factoriesTips :
                                 (IEnumerable<ConstrainedRebarFactory>) factoriesTips.Append(factoryEdges);
 
+                // With no face edge and no rebar target there is nothing to distribute along.
+                if (!all.Any())
+                    return;
+
                 best =  choices.UseLongest ? all.Aggregate((i1, i2) => ( i1.DistrLength > i2.DistrLength ? i1 : i2)) :
                                             all.Aggregate((i1, i2) => (i1.DistrLength < i2.DistrLength ? i1 : i2));
             }
@@ -794,7 +801,7 @@ namespace DalriVio.ViewModels
 
                     for (int i = 0; i <= this.Where(x => !x.IsReal).Count(); ++i)
                     {
-                        if (this.Count <= 2)
+                        if (this.Count <= 2 || this.All(x => x.IsReal))
                             return;
 
                         this.Remove(this.First(x => !x.IsReal));

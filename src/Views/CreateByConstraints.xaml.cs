@@ -84,17 +84,17 @@ namespace DalriVio.Views
                         var listBoxUp = listBox == targetListBoxes.First() 
                             ? MainViewModel.Instance.Choices.UseLace ? targetListBoxes.Last() : DistrTargets 
                             : targetListBoxes[targetListBoxes.IndexOf(listBox) - 1];
-                        // Lands on the last item; an empty list gives index -1,
-                        // GetSelectedListboxItem then returns null and Focus throws.
+                        // Lands on the last item; an empty list gives index -1, and
+                        // GetSelectedListboxItem then returns null, so focus stays.
                         listBoxUp.SelectedIndex = listBoxUp.Items.Count - 1;
                         var focusUpListBoxItem = GetSelectedListboxItem(listBoxUp);   
-                        focusUpListBoxItem.Focus();
+                        focusUpListBoxItem?.Focus();
                     }
                     else
                     {
-                        // Only the selection moves here; focus is left on the current item
-                        // container.
+                        // Focus follows the selection, so a typed digit edits the selected item.
                         listBox.SelectedIndex--;
+                        GetSelectedListboxItem(listBox)?.Focus();
                     }
                 }
                 else
@@ -109,11 +109,12 @@ namespace DalriVio.Views
                         
                         listBoxDwn.SelectedIndex = 0;
                         var focusDwnListBoxItem = GetSelectedListboxItem(listBoxDwn);
-                        focusDwnListBoxItem.Focus();
+                        focusDwnListBoxItem?.Focus();
                     }
                     else
                     {
                         listBox.SelectedIndex++;
+                        GetSelectedListboxItem(listBox)?.Focus();
                     }
                 }
                 // Marked handled so the ListBox's own arrow and space handling does not move the

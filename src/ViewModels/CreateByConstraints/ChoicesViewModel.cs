@@ -224,9 +224,9 @@ namespace DalriVio.ViewModels.CreateByConstraints
                         if (rebarDM[i].Ends.Start?.Hook != null)
                         {
                             // The hook name is looked up in the list that matches the stored
-                            // style; a stored hook of the other family is not found and leaves the
-                            // current value.
-                            if (rebarDM[i].Style.Type == Core.RebarViewStyle.Standard)
+                            // style, or the current one when none is stored; a stored hook of the
+                            // other family is not found and leaves the current value.
+                            if ((rebarDM[i].Style?.Type ?? rebarVM[i].Style.Type) == Core.RebarViewStyle.Standard)
                             {
                                 var buffer = all.RebarStandardHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.Start.Hook.Name);
                                 if (buffer != null)
@@ -245,7 +245,7 @@ namespace DalriVio.ViewModels.CreateByConstraints
                         }
                         if (rebarDM[i].Ends.End?.Hook != null)
                         {
-                            if (rebarDM[i].Style.Type == Core.RebarViewStyle.Standard)
+                            if ((rebarDM[i].Style?.Type ?? rebarVM[i].Style.Type) == Core.RebarViewStyle.Standard)
                             {
                                 var buffer = all.RebarStandardHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.End.Hook.Name);
                                 if (buffer != null)

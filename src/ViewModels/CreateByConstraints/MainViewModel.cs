@@ -70,8 +70,7 @@ namespace DalriVio.ViewModels.CreateByConstraints
         }
         /// <summary>
         /// Starts at OK, the first enum value, because nothing assigns it before a command runs.
-        /// Cancel does not change it, so the caller needs another way to tell a cancelled dialog
-        /// from a confirmed one.
+        /// Cancel sets Exit.
         /// </summary>
         public DialogResult Result { get; set; }
         public Document Doc { get; set; }
@@ -92,6 +91,7 @@ namespace DalriVio.ViewModels.CreateByConstraints
             }, true);
             CancelCommand = new RelayCommand(param =>
             {
+                Result = DialogResult.Exit;
                 (param as System.Windows.Window).Close();
             }, true);
             PickHostCommand = new RelayCommand(param =>

@@ -12,10 +12,10 @@ namespace DalriVio.Views.Converters
             if (value is int i && parameter is string s)
             {
                 // The parameter is a mask with one character per index, e.g. "101": index 0 and 2
-                // are visible, 1 is collapsed.
-                return s.Select(c => c == '1').ToList()[i] ? Visibility.Visible : Visibility.Collapsed;
+                // are visible, 1 is collapsed, and so is an index outside the mask.
+                return s.Select(c => c == '1').ElementAtOrDefault(i) ? Visibility.Visible : Visibility.Collapsed;
             }
-            return new ArgumentException();
+            return DependencyProperty.UnsetValue;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

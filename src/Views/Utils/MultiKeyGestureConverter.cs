@@ -24,11 +24,12 @@ namespace DalriVio.Views.Utils
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
         {
             string[] keys = (value as string).Split(',');
-            // The first part must contain '+', since strs[1] is read as the first key.
+            // In the first part the last '+'-separated name is the first key and all before it are
+            // modifiers, e.g. "Ctrl+Shift+A".
             string[] strs = keys[0].Split('+');
-            ModifierKeys modifiers = (ModifierKeys)modifierKeysConverter.ConvertFrom(strs[0]);
+            ModifierKeys modifiers = (ModifierKeys)modifierKeysConverter.ConvertFrom(string.Join("+", strs[..^1]));
 
-            List<Key> k = new List<Key> {(Key)keyConverter.ConvertFrom(strs[1])};
+            List<Key> k = new List<Key> {(Key)keyConverter.ConvertFrom(strs[^1])};
             for (int i = 1; i < keys.Length; i++)
             {
                 k.Add((Key)keyConverter.ConvertFrom(keys[i]));
