@@ -35,12 +35,12 @@ public class SelectRebarWithoutBendingDetail : RvtCommandBase
 			return;
 		}
 
-		// group the hosts of the bending details by rebar number within their partition, then by partition
+		// group the hosts of the bending details by rebar number and partition, then by partition
 		var detailPartitions = ElementFilterUtils.SelectElements(UiDocument, RebarBendingDetailCategory, false, true)
 			.Select(x => RebarBendingDetail.GetHost(x))
 			.Select(x => Document.GetElement(x))
 			.GroupBy(x => (Number: x.get_Parameter(RebarNumberParameter).AsValueString(), Partition: x.get_Parameter(PartitionParameter).AsValueString()))
-			.GroupBy(x => x.First().get_Parameter(PartitionParameter).AsValueString());
+			.GroupBy(x => x.Key.Partition);
 
 		// List of Rebar to remove from selection
 		var removeRebarFromSelection = new List<ElementId>();
