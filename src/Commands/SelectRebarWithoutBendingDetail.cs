@@ -11,9 +11,9 @@ namespace DalriVio.Commands;
 [Transaction(TransactionMode.ReadOnly)]
 public class SelectRebarWithoutBendingDetail : RvtCommandBase
 {
-	private const BuiltInCategory RebarBendingDetailCategory = (BuiltInCategory)(-2001104);
-	private const BuiltInParameter PartitionParameter = (BuiltInParameter)(-1154614);
-	private const BuiltInParameter RebarNumberParameter = (BuiltInParameter)(-1154616);
+	private const BuiltInCategory RebarBendingDetailCategory = BuiltInCategory.OST_RebarBendingDetails;
+	private const BuiltInParameter PartitionParameter = BuiltInParameter.NUMBER_PARTITION_PARAM;
+	private const BuiltInParameter RebarNumberParameter = BuiltInParameter.REBAR_NUMBER;
 
 	public override string ContextualHelpUrl =>
 		"https://docs.example/rebar-tools/features/select-without-bending-detail/";

@@ -122,8 +122,8 @@ namespace DalriVio.Views
                 e.Handled = true;
             }
             // numeric value or Decimal or OemMinus or OemComma
-            else if ((int)e.Key >= 34 && (int)e.Key <= 43 // D0 : D9
-                || (int)e.Key >= 74 && (int)e.Key <= 83 // NumPad0 : NumPad9
+            else if (e.Key >= Key.D0 && e.Key <= Key.D9
+                || e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9
                 || e.Key == Key.Decimal || e.Key == Key.OemComma || e.Key ==  Key.OemMinus)
             {
                 // Already typing in a TextBox, so the key must reach it unchanged.

@@ -18,49 +18,49 @@ namespace DalriVio.ViewModels.CreateByConstraints
             Options.RebarStandardHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Standard 45°, 10ϕ",
-                Angle = 0.7853981633974483
+                Angle = Math.PI / 4
             });
 
             Options.RebarStandardHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Standard 90°, 10ϕ",
-                Angle = 1.5707963267948966
+                Angle = Math.PI / 2
             });
 
             Options.RebarStandardHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Standard 135°, 5ϕ",
-                Angle = 2.356194490192345
+                Angle = 3 * Math.PI / 4
             });
 
             Options.RebarStandardHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Standard 180°, 5ϕ",
-                Angle = 3.141592653589793
+                Angle = Math.PI
             });
 
             Options.RebarStirrupHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Stirrup 45°, 10ϕ",
-                Angle = 0.7853981633974483
+                Angle = Math.PI / 4
             });
 
             Options.RebarStirrupHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Stirrup 90°, 10ϕ",
-                Angle = 1.5707963267948966
+                Angle = Math.PI / 2
             });
 
             Options.RebarStirrupHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Stirrup 135°, 5ϕ",
-                Angle = 2.356194490192345
+                Angle = 3 * Math.PI / 4
             });
 
             Options.RebarStirrupHookTypes.Add(new RebarHookViewModel
             {
                 Name = "Stirrup 180°, 5ϕ",
-                Angle = 3.141592653589793
+                Angle = Math.PI
             });
 
             // Replaces the whole bar type array rather than appending to it, unlike the hook lists
