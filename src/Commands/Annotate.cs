@@ -62,8 +62,7 @@ namespace DalriVio.Commands
 				{
 					// The View Properties command is posted, and this command is cancelled instead
 					// of waiting for it.
-					const PostableCommand postableCommand = PostableCommand.ViewProperties;
-					UiApplication.PostCommand(RevitCommandId.LookupPostableCommandId(postableCommand));
+					UiApplication.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.ViewProperties));
 				}
 				Result = Result.Cancelled;
 				return;

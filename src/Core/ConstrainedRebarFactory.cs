@@ -246,11 +246,10 @@ namespace DalriVio.Core
                 foreach (var target in validTargetOptions)
                 {
                     var face = target.Face;
-                    var transform = Plane.CreateByOriginAndBasis(
+                    var plane = Plane.CreateByOriginAndBasis(
                         face.Origin,
                         face.XVector,
                         face.YVector);
-                    var plane = (Surface)transform;
 
                     plane.Project(xyz, out var result, out var distance);
                     // A face qualifies when its plane passes within the vertex tolerance of the

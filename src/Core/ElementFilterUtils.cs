@@ -181,12 +181,11 @@ internal static class ElementFilterUtils {
     /// <param name="doc">Autodesk.Revit.DB.Document</param>
     /// <returns>A new FilteredElementCollector that will yield no elements.</returns>
     private static FilteredElementCollector CreateEmptyCollector(Document doc) {
-        Document localDoc = doc;
         List<ElementId> emptyIdList = new List<ElementId>();
         // A collector built from an empty id list is avoided; the invalid id is added and then
         // excluded so the collector yields no elements.
         emptyIdList.Add(ElementId.InvalidElementId);
-        return new FilteredElementCollector(localDoc, emptyIdList)
+        return new FilteredElementCollector(doc, emptyIdList)
             .Excluding(new List<ElementId> { ElementId.InvalidElementId });
     }
 

@@ -15,7 +15,7 @@ namespace DalriVio.Core
         public HostData(Element host)
         {
             Element = host;
-            Id = (long)host.Id.Value;
+            Id = host.Id.Value;
             DisplayName = $"{host.Category.Name} - " +
                 $"{(host is FamilyInstance fi ? $"{fi.Symbol.Family.Name} - {fi.Name}" : host.Name)} - Id: {Id}";
         }

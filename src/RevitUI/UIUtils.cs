@@ -50,7 +50,7 @@ public static class UIUtils
     {
         // Removes every whitespace character so text produced by ConvertEnumToString parses back.
         // The parse ignores case, so lowered words still match.
-        string cleanStr = new(str.ToString().ToCharArray()
+        string cleanStr = new(str.ToCharArray()
             .Where(c => !Char.IsWhiteSpace(c))
             .ToArray());
         return (T)Enum.Parse(typeof(T), cleanStr, true);

@@ -21,14 +21,12 @@ public static class UIUtils
 
     public static TaskDialog TaskDialogWithDetails(string mainInstruction, string mainContent)
     {
-        var res = new TaskDialog("")
+        return new TaskDialog("")
         {
             MainInstruction = mainInstruction,
             MainContent = mainContent,
             TitleAutoPrefix = true
         };
-
-        return res;
     }
 
 	public static string ConvertEnumToString(object value)
@@ -41,7 +39,7 @@ public static class UIUtils
     {
         // Strips all whitespace so display strings from ConvertEnumToString parse back; parsing is
         // case-insensitive and throws on an unknown name.
-        string enumTypeString = new string(str.ToString().ToCharArray()
+        string enumTypeString = new string(str.ToCharArray()
             .Where(c => !char.IsWhiteSpace(c)).ToArray());
         return (T)System.Enum.Parse(typeof(T), enumTypeString, true);
     }

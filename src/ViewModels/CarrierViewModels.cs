@@ -597,7 +597,6 @@ namespace DalriVio.ViewModels
         /// </summary>
         public void                 Distribute()
         {
-            var rvtDoc = CreateByConstraints.MainViewModel.Instance.Doc;
             var choices = CreateByConstraints.MainViewModel.Instance.Choices;
             var bar = new RebarData() { Bar = choices.Link.BarType.Data };
             bar.Ends = new RebarEndsData() { Start = new RebarEndData(), End = new RebarEndData() };
@@ -673,7 +672,7 @@ namespace DalriVio.ViewModels
                 // combine best option, edges or tips
                 var all =  !(factoryEdges.DistrLength > 0.0)                ?
                                 (IEnumerable<ConstrainedRebarFactory>) factoriesTips :
-                                (IEnumerable<ConstrainedRebarFactory>) factoriesTips.Append(factoryEdges);
+                                factoriesTips.Append(factoryEdges);
 
                 // With no face edge and no rebar target there is nothing to distribute along.
                 if (!all.Any())

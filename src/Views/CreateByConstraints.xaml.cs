@@ -87,8 +87,7 @@ namespace DalriVio.Views
                         // Lands on the last item; an empty list gives index -1, and
                         // GetSelectedListboxItem then returns null, so focus stays.
                         listBoxUp.SelectedIndex = listBoxUp.Items.Count - 1;
-                        var focusUpListBoxItem = GetSelectedListboxItem(listBoxUp);   
-                        focusUpListBoxItem?.Focus();
+                        GetSelectedListboxItem(listBoxUp)?.Focus();
                     }
                     else
                     {
@@ -108,8 +107,7 @@ namespace DalriVio.Views
                             : targetListBoxes[targetListBoxes.IndexOf(listBox) + 1];
                         
                         listBoxDwn.SelectedIndex = 0;
-                        var focusDwnListBoxItem = GetSelectedListboxItem(listBoxDwn);
-                        focusDwnListBoxItem?.Focus();
+                        GetSelectedListboxItem(listBoxDwn)?.Focus();
                     }
                     else
                     {

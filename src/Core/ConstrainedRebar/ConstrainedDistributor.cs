@@ -101,8 +101,7 @@ internal class ConstrainedDistributor
 			{
 				if (rebarTarget.Line.Length >= minDist) continue;
 				minDist = rebarTarget.Line.Length;
-				var distrTargets = GetDistrTargetsRebarSegment(rebarTarget);
-				result = distrTargets;
+				result = GetDistrTargetsRebarSegment(rebarTarget);
 			}
 		}
 		// A bar edge found above takes precedence, and faces are not checked.
@@ -123,9 +122,7 @@ internal class ConstrainedDistributor
 		}
 		var concealingLine = GetDistrLineBetweenFaceTargets(faceTargets[0], faceTargets[1]);
 		if (concealingLine == null) return result;
-		var distrTargetsFace = GetDistrTargetsFaceEdgeLine(concealingLine);
-		result = distrTargetsFace;
-		return result;
+		return GetDistrTargetsFaceEdgeLine(concealingLine);
 	}
 
 	private static ConstraintTargetRebar[] GetDistrTargetsRebarSegment(ConstraintTargetRebarEdge target)

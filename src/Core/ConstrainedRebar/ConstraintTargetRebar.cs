@@ -325,7 +325,7 @@ namespace DalriVio.Core.ConstrainedRebar
         internal ConstraintTargetRebarStart(Rebar rebar) :
             base(rebar, TargetRebarConstraintType.StartOfBar)
         {
-            XYZ start = ((Curve)lines[0]).GetEndPoint(0);
+            XYZ start = lines[0].GetEndPoint(0);
             XYZ dir = lines[0].Direction;
             // Only the start hook angle is checked here.
             if (BendData.HookAngle0 > 0)
