@@ -21,7 +21,7 @@ public class App : ExternalApplication
     private ContextPanelAgent contextPanelAgent;
 
     /// <summary>
-    /// Used both as the tab name and for the duplicate-tab check above. Changing it changes both.
+    /// Used both as the tab name and for the duplicate-tab check in OnStartup. Changing it changes both.
     /// </summary>
     internal static string AppShortName => "GP Rebar";
 

@@ -217,9 +217,9 @@ namespace DalriVio.Core
                                           (isFraming && StructuralFramingUtils.IsJoinAllowedAtEnd((FamilyInstance)el, i));
                         if (!isCandidate) continue;
 
-                        var ai = locCurve.get_ElementsAtJoin(i);
-                        if (ai.IsEmpty) continue;
-                        foreach (Element compEl in ai)
+                        var joinedElements = locCurve.get_ElementsAtJoin(i);
+                        if (joinedElements.IsEmpty) continue;
+                        foreach (Element compEl in joinedElements)
                         {
                             candidateHostsJoinedElements.Add(compEl);
                         }

@@ -24,12 +24,12 @@ internal static class ElementFilterUtils {
     internal static FilteredElementCollector SelectElements(UIDocument uidoc, BuiltInCategory category,
         bool manualSelection, bool defaultSelectAll) {
         // Get collection of ElementIds for selected Elements before command is started.
-        ICollection<ElementId> selectedElementTypeIds = uidoc.Selection.GetElementIds();
+        ICollection<ElementId> selectedElementIds = uidoc.Selection.GetElementIds();
         // If selection contained valid Elements, we can finalize the command.
-        if (selectedElementTypeIds.Count > 0) {
-            // Create FilteredElementCollector from selectedElementTypeIds, exclude non-category members.
+        if (selectedElementIds.Count > 0) {
+            // Create FilteredElementCollector from selectedElementIds, exclude non-category members.
             FilteredElementCollector filteredSelection =
-                new FilteredElementCollector(uidoc.Document, selectedElementTypeIds)
+                new FilteredElementCollector(uidoc.Document, selectedElementIds)
                     .OfCategory(category);
 
             // If at least 1 element was found, return it.
@@ -46,15 +46,15 @@ internal static class ElementFilterUtils {
             // turned into an empty result.
             try {
                 // Attempt to pick a selection of objects (Elements) satisfying direct conditions.
-                selectedElementTypeIds = uidoc.Selection
+                selectedElementIds = uidoc.Selection
                     .PickObjects(ObjectType.Element, new CategoryPickFilter(category),
                         "Please select a " + Category.GetCategory(uidoc.Document, category).Name)
                     .Select(x => x.ElementId).ToList();
                 // If the selection gives at least 1 Element, we can finish the command.
-                if (selectedElementTypeIds.Count > 0) {
+                if (selectedElementIds.Count > 0) {
                     // An empty pick falls through to the dialog below, so finishing a pick with
                     // nothing selected still offers the whole view.
-                    return new FilteredElementCollector(uidoc.Document, selectedElementTypeIds)
+                    return new FilteredElementCollector(uidoc.Document, selectedElementIds)
                         .OfCategory(category);
                 }
             } catch (Autodesk.Revit.Exceptions.OperationCanceledException) {

@@ -24,7 +24,7 @@ public static class RebarGeomObjIdMapper {
     // Mapping the static Revit-ID variables to target rebar constraint types.
     private static bool TryMapToTargetRebarConstraintType(int id,
         out TargetRebarConstraintType targetRebarConstraintType) {
-        if (TryMapToToRebarHandleType(id, out RebarHandleType rebarHandleType)) {
+        if (TryMapToRebarHandleType(id, out RebarHandleType rebarHandleType)) {
             switch (rebarHandleType) {
                 case RebarHandleType.RebarPlane:
                     targetRebarConstraintType = TargetRebarConstraintType.RebarPlane;
@@ -53,7 +53,7 @@ public static class RebarGeomObjIdMapper {
     }
 
     // Convert a GeomObjId (any of the static unique number-variables) to a HandleType.
-    private static bool TryMapToToRebarHandleType(int id, out RebarHandleType rebarHandleType) {
+    private static bool TryMapToRebarHandleType(int id, out RebarHandleType rebarHandleType) {
         switch (id) {
             case RebarPlaneId:
                 rebarHandleType = RebarHandleType.RebarPlane;
@@ -121,11 +121,11 @@ public static class RebarGeomObjIdMapper {
             return false;
         }
 
-        return TryMapToToRebarHandleType(id, out _);
+        return TryMapToRebarHandleType(id, out _);
     }
 
     public static RebarHandleType GetHandleType(int id) {
-        if (TryMapToToRebarHandleType(id, out RebarHandleType result)) {
+        if (TryMapToRebarHandleType(id, out RebarHandleType result)) {
             return result;
         }
 

@@ -204,8 +204,8 @@ namespace DalriVio.Core
         /// <exception cref="InvalidOperationException" />
         public Autodesk.Revit.DB.Structure.TargetRebarConstraintType GetTargetType()
         {
-            if (ConversionToTargetRebarConstraintType(out var rebarHandleType))
-                return rebarHandleType;
+            if (ConversionToTargetRebarConstraintType(out var targetRebarConstraintType))
+                return targetRebarConstraintType;
             else
                 throw new InvalidOperationException();
         }

@@ -27,11 +27,11 @@ internal class ViewCameraManager {
         double z = (corners[0].Z + corners[1].Z) / 2;
         eyePosition = new XYZ(x, y, z);
         XYZ diff = corners[0] - corners[1];
-        double dim1 = 0.5 * Math.Abs(diff.DotProduct(upDirection));
-        double dim2 = 0.5 * Math.Abs(diff.DotProduct(forwardDirection.CrossProduct(upDirection)));
+        double halfHeight = 0.5 * Math.Abs(diff.DotProduct(upDirection));
+        double halfWidth = 0.5 * Math.Abs(diff.DotProduct(forwardDirection.CrossProduct(upDirection)));
         // Keeps half of the smaller rectangle side, so a restore may show more than was saved but
         // never less.
-        scale = Math.Min(dim1, dim2);
+        scale = Math.Min(halfHeight, halfWidth);
     }
 
     internal void Restore() {

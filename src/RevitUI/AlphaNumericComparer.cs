@@ -41,7 +41,7 @@ public class AlphaNumericComparer : System.Collections.Generic.IComparer<string>
             } while (char.IsDigit(rhsChar) == char.IsDigit(rhsSubstr[0]));
 
             // The arrays are sized to the whole string, so the built strings keep trailing '\0'
-            // characters. Those pad the text comparison and are a problem for the number parse.
+            // characters. Those pad the text comparison; the number parse ignores them.
             string lhsStr = new(lhsSubstr);
             string rhsStr = new(rhsSubstr);
 

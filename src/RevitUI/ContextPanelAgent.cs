@@ -34,7 +34,7 @@ internal class ContextPanelAgent
         AdWinUtils.GetTab("Modify").Panels.CollectionChanged += AddButtonsOnModifyTabPanelsCollectionChanged;
     }
 
-    internal void Unsuscribe()
+    internal void Unsubscribe()
     {
         var panels = AdWinUtils.GetTab("Modify")?.Panels;
         if (panels is not null)

@@ -68,9 +68,9 @@ public static class InstanceGeomTools
         {
             if (geometryObject is GeometryInstance geometryInstance)
             {
-                var foundSymbol = GetFace(geometryInstance.GetInstanceGeometry(), symbolRef);
-                if (foundSymbol != null)
-                    return foundSymbol;
+                var foundFace = GetFace(geometryInstance.GetInstanceGeometry(), symbolRef);
+                if (foundFace != null)
+                    return foundFace;
             }
 
             if (geometryObject is Solid geometrySolid && !geometrySolid.Faces.IsEmpty)
@@ -90,9 +90,9 @@ public static class InstanceGeomTools
         {
             if (geometryObject is GeometryInstance geometryInstance)
             {
-                var foundSymbol = GetFace(geometryInstance.GetInstanceGeometry(), id);
-                if (foundSymbol != null)
-                    return foundSymbol;
+                var foundFace = GetFace(geometryInstance.GetInstanceGeometry(), id);
+                if (foundFace != null)
+                    return foundFace;
             }
 
             if (geometryObject is Solid geometrySolid && !geometrySolid.Faces.IsEmpty)

@@ -11,8 +11,8 @@ public static class UIUtils
     {
         RibbonPanel foundPanel = null;
         // Returns the last panel with a matching name, or null when none matches.
-        var appPaells = uiapp.GetRibbonPanels(App.AppShortName);
-        foreach (RibbonPanel p in appPaells)
+        var appPanels = uiapp.GetRibbonPanels(App.AppShortName);
+        foreach (RibbonPanel p in appPanels)
             if (p.Name == name)
                 foundPanel = p;
 

@@ -29,7 +29,7 @@ internal static class Analytics
             trackProps.Add(prop.Key, prop.Value);
         }
 
-        var messageBuilder = new List<MixpanelMessage>
+        var messages = new List<MixpanelMessage>
         {
             Analytics.Client.GetTrackMessage("Execute Command", trackProps),
             Analytics.Client.GetPeopleSetOnceMessage(new Dictionary<string, object>
@@ -48,7 +48,7 @@ internal static class Analytics
                 { "Total Commands Executed", 1 }
             })
         };
-        return messageBuilder;
+        return messages;
     }
 
     /// <summary>

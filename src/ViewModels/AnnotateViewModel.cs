@@ -38,16 +38,16 @@ namespace DalriVio.ViewModels
         {
             MRAType = mra.Document.GetElement(mra.GetTypeId()).Name;
 
-            var intersections = new FilteredElementCollector(mra.Document, RebarUtils.GetElementIdsRefdByMRA(mra))
+            var presentationModeGroups = new FilteredElementCollector(mra.Document, RebarUtils.GetElementIdsRefdByMRA(mra))
                 .OfCategory(BuiltInCategory.OST_Rebar)
                 .Select(x => RebarUtils.ExtractRebarInterface(x))
                 .GroupBy(x => x.GetPresentationMode(mra.Document.ActiveView));
 
             // The mode is adopted only when all referenced bars share one presentation mode.
             // Middle maps to Middle and any other mode to All.
-            if (intersections.Count() == 1)
+            if (presentationModeGroups.Count() == 1)
             {
-                BarPresMode = intersections.First().Key == RebarPresentationMode.Middle ? BarPresMode.Middle : BarPresMode.All;
+                BarPresMode = presentationModeGroups.First().Key == RebarPresentationMode.Middle ? BarPresMode.Middle : BarPresMode.All;
             }
         }
 

@@ -205,7 +205,7 @@ namespace DalriVio.ViewModels
                 {
                     // The driving curves are cast to lines, so a shape with arcs in its driving
                     // curves would throw here; each end needs at least two segments.
-                    var upos = rebar.GetShapeDrivenAccessor().ComputeDrivingCurves().Cast<Line>().ToList();
+                    var drivingLines = rebar.GetShapeDrivenAccessor().ComputeDrivingCurves().Cast<Line>().ToList();
                     var d = rebar.GetBendData().BarModelDiameter;
                     var r = rebar.GetBendData().BendRadius;
 
@@ -214,13 +214,13 @@ namespace DalriVio.ViewModels
                         // An end without a constraint has no target to measure from.
                         if (constraints[end] is null) continue;
 
-                        var start = end == 0 ? upos[0].GetEndPoint(0) : upos.Last().GetEndPoint(1);
-                        var vertex = end == 0 ? upos[0].GetEndPoint(1) : upos.Last().GetEndPoint(0);
+                        var start = end == 0 ? drivingLines[0].GetEndPoint(0) : drivingLines.Last().GetEndPoint(1);
+                        var vertex = end == 0 ? drivingLines[0].GetEndPoint(1) : drivingLines.Last().GetEndPoint(0);
 
                         // Both directions point away from the vertex toward the bar's interior and
                         // toward the bar end, so their angle is the inside angle of the corner.
-                        var d1 = end == 0 ? upos[1].Direction.Negate() : upos[^2].Direction;
-                        var d2 = end == 0 ? upos[0].Direction.Negate() : upos.Last().Direction;
+                        var d1 = end == 0 ? drivingLines[1].Direction.Negate() : drivingLines[^2].Direction;
+                        var d2 = end == 0 ? drivingLines[0].Direction.Negate() : drivingLines.Last().Direction;
                         var n = (d1.Negate() + d2).Normalize();
 
                         // The sign records which side of the target the bar end sits on; a cover

@@ -25,13 +25,13 @@ namespace DalriVio.ViewModels
             // Before defaults are loaded there is no row to relabel.
             if (Count == 0)
                 return;
-            var lac = CreateByConstraints.MainViewModel.Instance.Choices.Lace;
+            var lace = CreateByConstraints.MainViewModel.Instance.Choices.Lace;
             // The picture name depends on the hook family that is in use: standard hooks for the
             // standard style, stirrup hooks otherwise.
-            string hookName = lac.Style.Type == Core.RebarViewStyle.Standard
-                ? GetHookAngleName(lac.Ends.Start.StandardHook) : GetHookAngleName(lac.Ends.Start.StirrupHook);
+            string hookName = lace.Style.Type == Core.RebarViewStyle.Standard
+                ? GetHookAngleName(lace.Ends.Start.StandardHook) : GetHookAngleName(lace.Ends.Start.StirrupHook);
 
-            if (lac.Ends.Start.IsExtraSegment)
+            if (lace.Ends.Start.IsExtraSegment)
             {
                 this[0].HandleName = "Segment 1";
                 this[0].HandleImgName = $"LaceStartExtraHook{hookName}.png";
@@ -64,15 +64,15 @@ namespace DalriVio.ViewModels
         {
             if (Count == 0)
                 return;
-            var lac = CreateByConstraints.MainViewModel.Instance.Choices.Lace;
-            string hookName = lac.Style.Type == Core.RebarViewStyle.Standard
-                ? GetHookAngleName(lac.Ends.End.StandardHook) : GetHookAngleName(lac.Ends.End.StirrupHook);
+            var lace = CreateByConstraints.MainViewModel.Instance.Choices.Lace;
+            string hookName = lace.Style.Type == Core.RebarViewStyle.Standard
+                ? GetHookAngleName(lace.Ends.End.StandardHook) : GetHookAngleName(lace.Ends.End.StirrupHook);
 
-            if (lac.Ends.End.IsExtraSegment)
+            if (lace.Ends.End.IsExtraSegment)
             {
                 // Segments are numbered from the bar start, so an extra start segment pushes the
                 // end segment from 2 to 3.
-                this[0].HandleName = $"Segment {(lac.Ends.Start.IsExtraSegment ? 3 : 2)}";
+                this[0].HandleName = $"Segment {(lace.Ends.Start.IsExtraSegment ? 3 : 2)}";
                 this[0].HandleImgName = $"LaceEndExtraHook{hookName}.png";
             }
             else

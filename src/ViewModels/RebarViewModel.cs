@@ -48,8 +48,8 @@ namespace DalriVio.ViewModels
 
                 // Standard style takes the standard hook, any other style the stirrup hook; both
                 // ends follow the same style.
-                var start = Style.Type == RebarViewStyle.Standard ? Ends.Start.StandardHook.Data : Ends.Start.StirrupHook.Data;
-                var end = Style.Type == RebarViewStyle.Standard ? Ends.End.StandardHook.Data : Ends.End.StirrupHook.Data;
+                var startHook = Style.Type == RebarViewStyle.Standard ? Ends.Start.StandardHook.Data : Ends.Start.StirrupHook.Data;
+                var endHook = Style.Type == RebarViewStyle.Standard ? Ends.End.StandardHook.Data : Ends.End.StirrupHook.Data;
 
                 // A loop on either end makes both ends a loop pair; each end keeps only its hook
                 // and any extra segment length is ignored.
@@ -57,8 +57,8 @@ namespace DalriVio.ViewModels
                 {
                     data.Ends = new RebarEndsLoopData
                     {
-                        Start = new RebarEndData { Hook = start },
-                        End = new RebarEndData { Hook = end },
+                        Start = new RebarEndData { Hook = startHook },
+                        End = new RebarEndData { Hook = endHook },
                     };
                 }
                 else
@@ -68,7 +68,7 @@ namespace DalriVio.ViewModels
                     data.Ends = new RebarEndsData();
                     if (Ends.Start.Option == RebarEndViewOption.Hook)
                     {
-                        data.Ends.Start = new RebarEndData { Hook = start };
+                        data.Ends.Start = new RebarEndData { Hook = startHook };
                     }
                     if (Ends.Start.Option == RebarEndViewOption.ExtraSegment)
                     {
@@ -76,20 +76,20 @@ namespace DalriVio.ViewModels
                         // start Length of 200 with the chosen start hook.
                         data.Ends.Start = new RebarEndExtraSegmentData
                         {
-                            Hook = start,
+                            Hook = startHook,
                             Length = Ends.Start.Length,
                         };
                     }
 
                     if (Ends.End.Option == RebarEndViewOption.Hook)
                     {
-                        data.Ends.End = new RebarEndData { Hook = end };
+                        data.Ends.End = new RebarEndData { Hook = endHook };
                     }
                     if (Ends.End.Option == RebarEndViewOption.ExtraSegment)
                     {
                         data.Ends.End = new RebarEndExtraSegmentData
                         {
-                            Hook = end,
+                            Hook = endHook,
                             Length = Ends.End.Length,
                         };
                     }

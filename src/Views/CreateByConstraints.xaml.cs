@@ -317,10 +317,10 @@ namespace DalriVio.Views
         {            
             // Handled is true when the text holds any non-digit, which blocks that input; digits
             // pass through.
-            e.Handled = IsTextNumeric(e.Text);
+            e.Handled = IsTextNonNumeric(e.Text);
         }
 
-        private static bool IsTextNumeric(string str)
+        private static bool IsTextNonNumeric(string str)
         {
             System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("[^0-9]");
             return reg.IsMatch(str);

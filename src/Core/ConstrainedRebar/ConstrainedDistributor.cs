@@ -202,13 +202,13 @@ internal class ConstrainedDistributor
 		var pickedPoints = new[] { target0.PickedPoint, target1.PickedPoint }.OfType<XYZ>().ToList();
 		WeightFunction weightFunction = pickedPoints.Count > 0 ? GetWeightUsingPoint : GetWeightUsingLength;
 		// Prefer an edge of the first face that is shared with the second face.
-		var edgeLine1 = lines0.Where(x => IsLineContainedInFace(x, target1.PlanarFace)).OrderByDescending(x => weightFunction(x, pickedPoints)).FirstOrDefault();
-		if (edgeLine1 != null) return edgeLine1;
+		var sharedEdgeLine = lines0.Where(x => IsLineContainedInFace(x, target1.PlanarFace)).OrderByDescending(x => weightFunction(x, pickedPoints)).FirstOrDefault();
+		if (sharedEdgeLine != null) return sharedEdgeLine;
 		// With no shared edge, fall back to edges parallel to the fold line where the two face
 		// planes meet.
 		IntersectionHelpers.Intersect2Planes(Plane.CreateByNormalAndOrigin(target0.Normal, target0.PlanarFace.Origin), Plane.CreateByNormalAndOrigin(target1.Normal, target1.PlanarFace.Origin), out var foldLine);
 		var lines = new List<List<Line>> { lines0, GetEdgeLines(target1) };
-		var lineDict = new (List<(double weight, Line line)> min, List<(double weight, Line line)> max)[2];
+		var closestLines = new (List<(double weight, Line line)> min, List<(double weight, Line line)> max)[2];
 		for (var i = 0; i < 2; i++)
 		{
 			var minDist = double.MaxValue;
@@ -222,25 +222,25 @@ internal class ConstrainedDistributor
 				if (r.Distance < minDist - Tolerances.Vertex)
 				{
 					minDist = r.Distance;
-					lineDict[i] = (new List<(double weight, Line line)>(), new List<(double weight, Line line)>());
+					closestLines[i] = (new List<(double weight, Line line)>(), new List<(double weight, Line line)>());
 				}
 				var weight = weightFunction(line, pickedPoints);
 				if (weight >= 0)
 				{
-					lineDict[i].min.Add((weight, line));
+					closestLines[i].min.Add((weight, line));
 				}
 				else
 				{
-					lineDict[i].max.Add((weight, line));
+					closestLines[i].max.Add((weight, line));
 				}
 			}
 		}
 		// Non-negative weights win first, choosing the shortest edge. Otherwise the largest
 		// negative weight is used.
-		var edgeLine120 = lineDict.Where(x => x.min != null).SelectMany(x => x.min).OrderBy(x => x.line.Length).FirstOrDefault().line;
-		if (edgeLine120 != null) return edgeLine120;
-		var edgeLine121 = lineDict.Where(x => x.max != null).SelectMany(x => x.max).OrderByDescending(x => x.weight).FirstOrDefault().line;
-		if (edgeLine121 != null) return edgeLine121;
+		var shortestEdgeLine = closestLines.Where(x => x.min != null).SelectMany(x => x.min).OrderBy(x => x.line.Length).FirstOrDefault().line;
+		if (shortestEdgeLine != null) return shortestEdgeLine;
+		var nearestOutsideEdgeLine = closestLines.Where(x => x.max != null).SelectMany(x => x.max).OrderByDescending(x => x.weight).FirstOrDefault().line;
+		if (nearestOutsideEdgeLine != null) return nearestOutsideEdgeLine;
 		throw new InvalidOperationException("No fold line found between the targets.");
 	}
 

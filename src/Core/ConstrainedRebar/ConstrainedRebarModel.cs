@@ -403,20 +403,19 @@ namespace DalriVio.Core.ConstrainedRebar
 			{
 				var segmentDir = i == 0 ? lines[0].Direction : lines[^1].Direction;
 
-				var normal = Plane.Normal;
-				var normal1 = segmentDir.CrossProduct(normal);
+				var inPlanePerpendicular = segmentDir.CrossProduct(Plane.Normal);
 
-				XYZ normal2;
+				XYZ targetNormal;
 
 				// With three targets there are only two segments, so the inner target normal is
 				// used directly; otherwise it is flipped toward the neighbouring segment.
 				if (ShapeTargets.Count == 3)
 				{
-					normal2 = i == 0 ? ShapeTargets[1].Normal : ShapeTargets[^2].Normal;
+					targetNormal = i == 0 ? ShapeTargets[1].Normal : ShapeTargets[^2].Normal;
 				}
 				else
 				{
-					normal2 = i == 0 ?
+					targetNormal = i == 0 ?
 						lines[1].Direction.Negate().DotProduct(ShapeTargets[1].Normal) > 0 ?
 							ShapeTargets[1].Normal
 							: ShapeTargets[1].Normal.Negate()
@@ -425,7 +424,7 @@ namespace DalriVio.Core.ConstrainedRebar
 							: ShapeTargets[^2].Normal.Negate();
 				}
 
-				if (normal1.DotProduct(normal2) > 0)
+				if (inPlanePerpendicular.DotProduct(targetNormal) > 0)
 				{
 					hookOrientations[i] = RebarHookOrientation.Left;
 				}

@@ -14,7 +14,7 @@ namespace DalriVio.Core.ConstrainedRebar
 
 		internal abstract void AddFinish(ConstrainedRebarModel model, ConstraintTarget target);
 
-		internal abstract string GetPickPrompt(bool isRebarCreated, int i);
+		internal abstract string GetPickPrompt(bool isRebarCreated, int targetCount);
 
 		internal abstract List<ConstraintTarget> GetPickedTargets(List<ConstraintTarget> shapeTargets);
 	}
@@ -61,10 +61,10 @@ namespace DalriVio.Core.ConstrainedRebar
 			}
 		}
 
-		internal override string GetPickPrompt(bool isRebarCreated, int i)
+		internal override string GetPickPrompt(bool isRebarCreated, int targetCount)
 		{
 			return (isRebarCreated ? "Esc to finish. " : "")
-				+ "Select a target along the side of the " + (i == 0 ? "first" : "next") + " segment.";
+				+ "Select a target along the side of the " + (targetCount == 0 ? "first" : "next") + " segment.";
 		}
 
 		/// <summary>
@@ -153,15 +153,15 @@ namespace DalriVio.Core.ConstrainedRebar
 			}
 		}
 
-		internal override string GetPickPrompt(bool isRebarCreated, int i)
+		internal override string GetPickPrompt(bool isRebarCreated, int targetCount)
 		{
 			string prompt = isRebarCreated ? "Esc to finish. Select a target " : "Select a target ";
 
-			if (i == 0)
+			if (targetCount == 0)
 			{
 				if (attacher0 is ConstrainedShapeTargetAttacherFixed)
 				{
-					prompt += "along the side of the " + (i == 0 ? "first" : "next") + " segment.";
+					prompt += "along the side of the " + (targetCount == 0 ? "first" : "next") + " segment.";
 				}
 				else
 				{
@@ -174,7 +174,7 @@ namespace DalriVio.Core.ConstrainedRebar
 				{
 					prompt += "along the side of the next segment.";
 				}
-				else if (i == 1)
+				else if (targetCount == 1)
 				{
 					prompt += "along the side of the first segment.";
 				}

@@ -180,37 +180,37 @@ namespace DalriVio.ViewModels.CreateByConstraints
                 {
                     if (rebarDM[i].Bar != null)
                     {
-                        var buffer = all.RebarBarTypes.FirstOrDefault(x => x.Name == rebarDM[i].Bar.Name);
-                        if (buffer != null)
+                        var barType = all.RebarBarTypes.FirstOrDefault(x => x.Name == rebarDM[i].Bar.Name);
+                        if (barType != null)
                         {
-                            rebarVM[i].BarType = buffer;
+                            rebarVM[i].BarType = barType;
                         }
                     }
                     if (rebarDM[i].Style != null)
                     {
-                        var buffer = all.RebarStyles.FirstOrDefault(x => x.Data.Type == rebarDM[i].Style.Type);
-                        if (buffer != null)
+                        var style = all.RebarStyles.FirstOrDefault(x => x.Data.Type == rebarDM[i].Style.Type);
+                        if (style != null)
                         {
-                            rebarVM[i].Style = buffer;
+                            rebarVM[i].Style = style;
                         }
                     }
                     if (rebarDM[i].Layout != null)
                     {
-                        var bufferRule = new RebarLayoutViewModel(rebarDM[i].Layout);
-                        if (all.LayoutRules.ContainsKey(bufferRule.Rule))
+                        var layout = new RebarLayoutViewModel(rebarDM[i].Layout);
+                        if (all.LayoutRules.ContainsKey(layout.Rule))
                         {
-                            rebarVM[i].Layout.Rule = bufferRule.Rule;
+                            rebarVM[i].Layout.Rule = layout.Rule;
 
                             if (rebarVM[i].Layout.Rule == RebarLayoutViewRule.FixedNumber ||
                                 rebarVM[i].Layout.Rule == RebarLayoutViewRule.NumberWithSpacing)
                             {
-                                rebarVM[i].Layout.Number = bufferRule.Number;
+                                rebarVM[i].Layout.Number = layout.Number;
                             }
                             if (rebarVM[i].Layout.Rule == RebarLayoutViewRule.MaximumSpacing ||
                                 rebarVM[i].Layout.Rule == RebarLayoutViewRule.NumberWithSpacing ||
                                 rebarVM[i].Layout.Rule == RebarLayoutViewRule.MinimumClearSpacing)
                             {
-                                rebarVM[i].Layout.Spacing = bufferRule.Spacing;
+                                rebarVM[i].Layout.Spacing = layout.Spacing;
                             }
                         }
                     }
@@ -228,18 +228,18 @@ namespace DalriVio.ViewModels.CreateByConstraints
                             // other family is not found and leaves the current value.
                             if ((rebarDM[i].Style?.Type ?? rebarVM[i].Style.Type) == Core.RebarViewStyle.Standard)
                             {
-                                var buffer = all.RebarStandardHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.Start.Hook.Name);
-                                if (buffer != null)
+                                var hook = all.RebarStandardHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.Start.Hook.Name);
+                                if (hook != null)
                                 {
-                                    rebarVM[i].Ends.Start.StandardHook = buffer;
+                                    rebarVM[i].Ends.Start.StandardHook = hook;
                                 }
                             }
                             else
                             {
-                                var buffer = all.RebarStirrupHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.Start.Hook.Name);
-                                if (buffer != null)
+                                var hook = all.RebarStirrupHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.Start.Hook.Name);
+                                if (hook != null)
                                 {
-                                    rebarVM[i].Ends.Start.StirrupHook = buffer;
+                                    rebarVM[i].Ends.Start.StirrupHook = hook;
                                 }
                             }
                         }
@@ -247,18 +247,18 @@ namespace DalriVio.ViewModels.CreateByConstraints
                         {
                             if ((rebarDM[i].Style?.Type ?? rebarVM[i].Style.Type) == Core.RebarViewStyle.Standard)
                             {
-                                var buffer = all.RebarStandardHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.End.Hook.Name);
-                                if (buffer != null)
+                                var hook = all.RebarStandardHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.End.Hook.Name);
+                                if (hook != null)
                                 {
-                                    rebarVM[i].Ends.End.StandardHook = buffer;
+                                    rebarVM[i].Ends.End.StandardHook = hook;
                                 }
                             }
                             else
                             {
-                                var buffer = all.RebarStirrupHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.End.Hook.Name);
-                                if (buffer != null)
+                                var hook = all.RebarStirrupHookTypes.FirstOrDefault(x => x.Name == rebarDM[i].Ends.End.Hook.Name);
+                                if (hook != null)
                                 {
-                                    rebarVM[i].Ends.End.StirrupHook = buffer;
+                                    rebarVM[i].Ends.End.StirrupHook = hook;
                                 }
                             }
                         }
@@ -272,10 +272,10 @@ namespace DalriVio.ViewModels.CreateByConstraints
                         {
                             if (rebarDM[i].Ends.Start != null)
                             {
-                                if (rebarDM[i].Ends.Start is RebarEndExtraSegmentData bufferExtra)
+                                if (rebarDM[i].Ends.Start is RebarEndExtraSegmentData extraSegment)
                                 {
                                     rebarVM[i].Ends.Start.Option = RebarEndViewOption.ExtraSegment;
-                                    rebarVM[i].Ends.Start.Length = bufferExtra.Length;
+                                    rebarVM[i].Ends.Start.Length = extraSegment.Length;
                                 }
                                 else
                                 {
@@ -284,10 +284,10 @@ namespace DalriVio.ViewModels.CreateByConstraints
                             }
                             if (rebarDM[i].Ends.End != null)
                             {
-                                if (rebarDM[i].Ends.End is RebarEndExtraSegmentData bufferExtra)
+                                if (rebarDM[i].Ends.End is RebarEndExtraSegmentData extraSegment)
                                 {
                                     rebarVM[i].Ends.End.Option = RebarEndViewOption.ExtraSegment;
-                                    rebarVM[i].Ends.End.Length = bufferExtra.Length;
+                                    rebarVM[i].Ends.End.Length = extraSegment.Length;
                                 }
                                 else
                                 {

@@ -29,11 +29,11 @@ namespace DalriVio.ViewModels.CreateByConstraints
 
             // Resets every target list to its defaults each time a view model is built, so targets
             // left over from an earlier dialog never carry into a new one.
-            foreach (var targetType in Choices.AllTargets)
+            foreach (var targets in Choices.AllTargets)
             {
-                targetType.Clear();
-                foreach (var t in targetType.Defaults)
-                    targetType.Add(t);
+                targets.Clear();
+                foreach (var t in targets.Defaults)
+                    targets.Add(t);
             }
         }
 

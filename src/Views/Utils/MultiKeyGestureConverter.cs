@@ -23,19 +23,19 @@ namespace DalriVio.Views.Utils
 
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
         {
-            string[] keys = (value as string).Split(',');
+            string[] parts = (value as string).Split(',');
             // In the first part the last '+'-separated name is the first key and all before it are
             // modifiers, e.g. "Ctrl+Shift+A".
-            string[] strs = keys[0].Split('+');
-            ModifierKeys modifiers = (ModifierKeys)modifierKeysConverter.ConvertFrom(string.Join("+", strs[..^1]));
+            string[] firstPartNames = parts[0].Split('+');
+            ModifierKeys modifiers = (ModifierKeys)modifierKeysConverter.ConvertFrom(string.Join("+", firstPartNames[..^1]));
 
-            List<Key> k = new List<Key> {(Key)keyConverter.ConvertFrom(strs[^1])};
-            for (int i = 1; i < keys.Length; i++)
+            List<Key> keys = new List<Key> {(Key)keyConverter.ConvertFrom(firstPartNames[^1])};
+            for (int i = 1; i < parts.Length; i++)
             {
-                k.Add((Key)keyConverter.ConvertFrom(keys[i]));
+                keys.Add((Key)keyConverter.ConvertFrom(parts[i]));
             }
 
-            return new MultiKeyGesture(k, modifiers);
+            return new MultiKeyGesture(keys, modifiers);
         }
     }
 }
