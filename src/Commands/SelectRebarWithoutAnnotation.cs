@@ -37,8 +37,7 @@ namespace DalriVio.Commands
                 return;
             }
 
-            // The rebar-in-system flags are passed for the shared selection helper's signature and
-            // apply to the annotation categories as given.
+            // The annotations are collected with the same selection flags as the rebar.
             var collectorTag = ElementFilterUtils.SelectElements(UiDocument, BuiltInCategory.OST_RebarTags,
                 manualSelection: false, defaultSelectAll: true);
             var collectorMra = ElementFilterUtils.SelectElements(UiDocument, BuiltInCategory.OST_MultiReferenceAnnotations,

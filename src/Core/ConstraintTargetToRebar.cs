@@ -244,9 +244,9 @@ namespace DalriVio.Core
             return new ConstraintTargetToRebar(rebar, TargetRebarConstraintType.Edge, edge, -1, -1);
         }
 
-        public static ConstraintTargetToRebar CreateExtent(Rebar rebar, int i)
+        public static ConstraintTargetToRebar CreateExtent(Rebar rebar, int extent)
         {
-            return new ConstraintTargetToRebar(rebar, i == 0 ? TargetRebarConstraintType.RebarPlane : TargetRebarConstraintType.OutOfPlaneExtent, -1, -1, -1);
+            return new ConstraintTargetToRebar(rebar, extent == 0 ? TargetRebarConstraintType.RebarPlane : TargetRebarConstraintType.OutOfPlaneExtent, -1, -1, -1);
         }
 
         public static ConstraintTargetToRebar CreateBarBend(Rebar rebar, int edge, int bend, int angle)

@@ -603,10 +603,10 @@ namespace DalriVio.ViewModels
             ConstrainedRebarFactory best = null;
             if (SelIndex >= 0 && SelIndex < Count)
             {
-                var targetLong = Items[SelIndex].Data;
-                if (targetLong is ConstraintTargetToFace targetLongToFace)
+                var selectedTarget = Items[SelIndex].Data;
+                if (selectedTarget is ConstraintTargetToFace selectedFace)
                 {
-                    var targets = new List<ConstraintTargetToFace> { targetLongToFace };
+                    var targets = new List<ConstraintTargetToFace> { selectedFace };
                     // i = 0 looks at the previous neighbour and i = 1 at the next. The open ends
                     // of a non-loop bar have no neighbour on their outer side.
                     for (int i = 0; i < 2; ++i)
@@ -619,13 +619,13 @@ namespace DalriVio.ViewModels
                         // For a loop, the neighbours wrap around. For example, with Count 4 and
                         // SelIndex 0, the neighbours are 3 and 1. Only the Start option is
                         // checked, because both ends of a loop are kept the same.
-                        var jcur = (choices.Link.Ends.Start.Option == RebarEndViewOption.Loop &&
+                        var neighbourIndex = (choices.Link.Ends.Start.Option == RebarEndViewOption.Loop &&
                                         ((SelIndex == 0 && i == 0) ||
                                             (SelIndex == (Count - 1) && i == 1))) ?
                                                 (i == 0 ? Count - 1 : 0) :
                                                 SelIndex + (i == 0 ? -1 : 1);
 
-                        if (Items[jcur].Data is ConstraintTargetToFace targetToFace)
+                        if (Items[neighbourIndex].Data is ConstraintTargetToFace targetToFace)
                             targets.Insert(i == 0 ? 0 : targets.Count, targetToFace);
                     }
 
@@ -634,7 +634,7 @@ namespace DalriVio.ViewModels
                         best.CalculateBendVertices();
                         best.SetDistributionLengthUsingVertexProjections();
                 }
-                else if (targetLong is ConstraintTargetToRebar targetToRebar)
+                else if (selectedTarget is ConstraintTargetToRebar targetToRebar)
                 {
                     best = new ConstrainedRebarFactory(choices.Link.Data, null, null, 0.0, null, null);
                         best.DistributeAlongRebarEdgeTarget(targetToRebar, choices.UseLongest);

@@ -7,17 +7,17 @@ namespace DalriVio.Views;
 /// </summary>
 public class SingletonResources : ResourceDictionary
 {
-    private static ResourceDictionary? inst;
+    private static ResourceDictionary? instance;
 
     public SingletonResources()
     {
         // The null check is not locked, so concurrent first constructions could each load the
         // file.
-        if (inst == null)
-            inst= (ResourceDictionary) Application.LoadComponent(new Uri("/DalriVio;component/Views/Resources.xaml", 
+        if (instance == null)
+            instance= (ResourceDictionary) Application.LoadComponent(new Uri("/DalriVio;component/Views/Resources.xaml", 
                 UriKind.Relative));
 
             
-        MergedDictionaries.Add(inst);
+        MergedDictionaries.Add(instance);
     }
 }
